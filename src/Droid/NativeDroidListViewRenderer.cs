@@ -1,0 +1,50 @@
+using Android.App;
+using Android.Util;
+using System.Linq;
+using Xamarin.Forms;
+using Xamarin.Forms.Platform.Android;
+using GPSTracking;
+using GPSTracking.Droid;
+using Android.Content;
+
+namespace GPSTracking.Droid
+{
+    class NativeDroidListViewRenderer : ListViewRenderer
+    {
+        public NativeDroidListViewRenderer(Context context) : base(context)
+        {
+           
+
+        }
+
+        protected override void OnElementChanged(ElementChangedEventArgs<ListView> e)
+        {
+            base.OnElementChanged(e);
+            if (e.OldElement != null)
+            {
+                Control.ItemClick -= OnItemClick;
+            }
+
+            if (e.NewElement != null)
+            {
+                // A new adapter is built whenever the element or its Items change. The adapter
+                // captures the items at construction.
+                Control.Adapter = new NativeAndroidListViewAdapter(Xamarin.Forms.Forms.Context as Activity, (e.NewElement as NativeListView));
+                Control.ItemClick += OnItemClick;
+            }
+        }
+
+        protected override void OnElementPropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
+        {
+            base.OnElementPropertyChanged(sender, e);
+            if (e.PropertyName == NativeListView.ItemsProperty.PropertyName)
+            {
+                Control.Adapter = new NativeAndroidListViewAdapter(Xamarin.Forms.Forms.Context as Activity, (this.Element as NativeListView));
+            }
+        }
+        private void OnItemClick(object sender, Android.Widget.AdapterView.ItemClickEventArgs e)
+        {
+            ((NativeListView)Element).SelectedItem = ((NativeListView)Element).Items.ToList()[e.Position-1];
+        }
+    }
+}
