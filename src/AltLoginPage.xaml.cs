@@ -240,7 +240,7 @@ namespace GPSTracking
                 var lLogin = await App.Api.Login(Username, Password, RememberMe);
                 switch (lLogin)
                 {
-                    case LoginResult.Ok:
+                    case LoginResult.Success:
                         {
                             InitializeBLE();
                             bool lResult = await App.Api.StartTracking(mCache.Fences);

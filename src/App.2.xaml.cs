@@ -1,5 +1,3 @@
-using Android.Content.Res;
-
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
@@ -51,6 +49,151 @@ namespace GPSTracking
 
                 return new ViewCell { View = content };
             });
+        }
+
+        private DataTemplate CreateSelectionCellTemplate()
+        {
+            return new DataTemplate(() =>
+            {
+                Color secondaryTextColor = Color.FromRgb(143, 143, 143);
+                // Throws at cell creation if the NormalFontSize resource is missing or not a
+                // double.
+                double normalFontSize = (double)Resources["NormalFontSize"];
+
+                Grid grid = new Grid
+                {
+                    Margin = new Thickness(10, 6)
+                };
+                // The name column takes the remaining width; the value and arrow columns size to
+                // their content, keeping them at the right edge.
+                grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+                grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+                grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+
+                Label nameLabel = new Label
+                {
+                    FontSize = normalFontSize,
+                    TextColor = Color.Black,
+                    VerticalOptions = LayoutOptions.Center
+                };
+                nameLabel.SetBinding(Label.TextProperty, new Binding("Label", BindingMode.OneWay));
+                Grid.SetColumn(nameLabel, 0);
+                grid.Children.Add(nameLabel);
+
+                Label valueLabel = new Label
+                {
+                    FontSize = normalFontSize,
+                    Margin = new Thickness(10, 0, 10, 0),
+                    VerticalOptions = LayoutOptions.Center,
+                    TextColor = secondaryTextColor
+                };
+                // The bound item needs a Label and a SelectedItem with its own Label; with no
+                // selection the value label stays empty.
+                valueLabel.SetBinding(Label.TextProperty, new Binding("SelectedItem.Label", BindingMode.OneWay));
+                Grid.SetColumn(valueLabel, 1);
+                grid.Children.Add(valueLabel);
+
+                Label arrowLabel = new Label
+                {
+                    Text = ">",
+                    FontSize = 25,
+                    VerticalOptions = LayoutOptions.Center,
+                    Margin = new Thickness(0, 0, 0, 2),
+                    TextColor = secondaryTextColor
+                };
+                Grid.SetColumn(arrowLabel, 2);
+                grid.Children.Add(arrowLabel);
+
+                ContentView contentView = new ContentView
+                {
+                    Padding = new Thickness(0),
+                    VerticalOptions = LayoutOptions.FillAndExpand,
+                    Content = grid
+                };
+
+                return new ViewCell { View = contentView };
+            });
+        }
+
+        /// <summary>
+        /// Row template for an on/off setting: caption on the left, two-way bound switch on the
+        /// right. Each row binds to an item exposing Label and a bool Value.
+        /// </summary>
+        private DataTemplate CreateSwitchCellTemplate()
+        {
+            return new DataTemplate(() =>
+            {
+                var grid = new Grid { Margin = new Thickness(10, 6) };
+                grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+                grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+
+                var label = new Label { FontSize = (double)Resources["NormalFontSize"], TextColor = Color.Black, VerticalOptions = LayoutOptions.Center };
+                label.SetBinding(Label.TextProperty, "Label", BindingMode.OneWay);
+                grid.Children.Add(label);
+
+                var toggle = new Switch { VerticalOptions = LayoutOptions.Center };
+                Grid.SetColumn(toggle, 1);
+                toggle.SetBinding(Switch.IsToggledProperty, "Value", BindingMode.TwoWay);
+                grid.Children.Add(toggle);
+
+                return new ViewCell { View = new ContentView { Padding = new Thickness(0), Content = grid } };
+            });
+        }
+
+        /// <summary>
+        /// Row template for a section heading; each row binds to an item exposing Label.
+        /// </summary>
+        private DataTemplate CreateHeadingCellTemplate()
+        {
+            return new DataTemplate(() =>
+            {
+                var label = new Label { Margin = new Thickness(10, 12, 10, 4), FontSize = (double)Resources["NormalFontSize"], FontAttributes = FontAttributes.Bold, VerticalOptions = LayoutOptions.Center };
+                label.SetDynamicResource(Label.TextColorProperty, "AccentColour");
+                label.SetBinding(Label.TextProperty, "Label", BindingMode.OneWay);
+
+                return new ViewCell { View = label };
+            });
+        }
+
+        private sealed partial class ay
+        {
+            internal object LoadDataTemplate()
+            {
+                return root.CreateSelectionCellTemplate().CreateContent();
+            }
+        }
+
+        private sealed class az
+        {
+            internal object[] parentValues;
+            internal App root;
+
+            internal object LoadDataTemplate()
+            {
+                return root.CreateLabeledEntryCellTemplate().CreateContent();
+            }
+        }
+
+        private sealed class ba
+        {
+            internal object[] parentValues;
+            internal App root;
+
+            internal object LoadDataTemplate()
+            {
+                return root.CreateSwitchCellTemplate().CreateContent();
+            }
+        }
+
+        private sealed class bb
+        {
+            internal object[] parentValues;
+            internal App root;
+
+            internal object LoadDataTemplate()
+            {
+                return root.CreateHeadingCellTemplate().CreateContent();
+            }
         }
     }
 }

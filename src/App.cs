@@ -31,15 +31,16 @@ namespace GPSTracking
 
 		    Api = new ApiAccess();
 
-			MainPage = new MainPage();
-
 			App.Instance = this;
+
+			MainPage = new AltLoginPage();
 		}
 
 		public App(int Settings, int IconZoom)
 		{
 			InitializeComponent();
 			Api = new ApiAccess();
+            App.Instance = this;
 
 			mAppSettings = Settings;
 			// IconZoom is a percentage: 100 gives a scale of 1.00 and 150 gives 1.50. Setting the
@@ -54,10 +55,8 @@ namespace GPSTracking
             }
             else
             {
-                MainPage = new MainPage();
+                MainPage = new AltLoginPage();
             }
-
-            App.Instance = this;
         }
 
 		protected override void OnStart ()

@@ -7,8 +7,6 @@ namespace GPSTracking
 {
 	public partial class App : Application
 	{
-		public static App Instance { get; set; }
-
 		/// <summary>
 		/// Returns image data as a Base64 string: the first for enabled, the second otherwise.
 		/// </summary>
@@ -148,6 +146,10 @@ namespace GPSTracking
 			logoImageStyle.Setters.Add(new Setter { Property = Image.SourceProperty, Value = ImageSource.FromFile("logo.png") });
 			logoImageStyle.Setters.Add(new Setter { Property = VisualElement.OpacityProperty, Value = 0.7 });
 			Resources.Add("logoImage", logoImageStyle);
+
+			Style entryStyle = new Style(typeof(Entry));
+			entryStyle.Setters.Add(new Setter { Property = VisualElement.BackgroundColorProperty, Value = Resources["WhiteBackgroundColour"] });
+			Resources.Add("MyEntryWhiteBackgroundStyle2", entryStyle);
 
 			ay choiceLoader = new ay { root = this };
 			DataTemplate choiceTemplate = new DataTemplate(choiceLoader.LoadDataTemplate);

@@ -1,10 +1,10 @@
-using GPSTracking.Functionality;
 using System;
 using System.IO;
 
 using Xamarin.Forms;
 using Xamarin.Forms.PlatformConfiguration;
 using Xamarin.Forms.PlatformConfiguration.iOSSpecific;
+using Application = Xamarin.Forms.Application;
 using Xamarin.Forms.Xaml;
 
 namespace GPSTracking

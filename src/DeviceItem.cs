@@ -6,12 +6,12 @@ namespace GPSTracking
 {
     public class DeviceItem
     {
-        private Device devicePoco;
+        private CMDevice devicePoco;
 
         public event EventHandler Changed;
 
         //Device object contains the device details
-        public Device DevicePOCO
+        public CMDevice DevicePOCO
         {
             get { return devicePoco; }
             set
@@ -26,7 +26,7 @@ namespace GPSTracking
             }
         }
 
-        public DeviceItem(Device devicePoco)
+        public DeviceItem(CMDevice devicePoco)
         {
             // Sets the field directly, so construction never raises Changed.
             this.devicePoco = devicePoco;

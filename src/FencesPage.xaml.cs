@@ -5,7 +5,7 @@ using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using Xamarin.Forms.Maps;
 using Xamarin.Forms.PlatformConfiguration.iOSSpecific;
-using GPSTracking.CloudComms;
+using Application = Xamarin.Forms.Application;
 using PCLStorage;
 
 namespace GPSTracking
@@ -20,6 +20,8 @@ namespace GPSTracking
 		Fence mEditFence;
 		bool mSatellite;
 		Location mLocation;
+
+		public event EventHandler FencesUpdated;
 
 		public FencesPage(List<Fence> Fences, Coordinates Center)
 		{
@@ -496,6 +498,7 @@ namespace GPSTracking
 					FencesMap.Fences = mFences;
 					lvwFences.ItemsSource = null;
 					lvwFences.ItemsSource = mFences;
+					FencesUpdated?.Invoke(this, EventArgs.Empty);
 
 					// The selection is restored by DBID because the reload replaces every Fence
 					// object, so the old reference is no longer in the list.

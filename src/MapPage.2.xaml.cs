@@ -1,4 +1,3 @@
-using Android.Runtime;
 using GPSTracking;
 using System;
 using System.Collections.Generic;
@@ -36,7 +35,7 @@ namespace GPSTracking
                     C = new Coordinates() { Latitude = App.Api.SelectedDevice.Lat, Longitude = App.Api.SelectedDevice.Lon };
                 }
 
-                EditFencesPage FencesPage = new EditFencesPage(MainMap.Fences, C);
+                FencesPage FencesPage = new FencesPage(MainMap.Fences, C);
                 FencesPage.FencesUpdated += FencesUpdated;
                 await Application.Current.MainPage.Navigation.PushModalAsync(FencesPage);
             }
@@ -279,43 +278,6 @@ namespace GPSTracking
             imgMapType.IsVisible = ((Device.AppOptions & 0x20) > 0);
         }
 
-        private async void SelectDevice(CMDevice Device)
-        {
-            try
-            {
-                mCache.Route = false;
-                imgRoute.Source = ImageSource.FromStream(() => { return new System.IO.MemoryStream(Convert.FromBase64String(App.RouteBase64(mCache.Route))); });
-                imgTraffic.Source = ImageSource.FromStream(() => { return new System.IO.MemoryStream(Convert.FromBase64String(App.TrafficBase64(mCache.Traffic))); });
-                MainMap.Route = null;
-                MainMap.MapType = mCache.MapType;
-                UpdateMapTypeImage();
-
-                if (Device != null)
-                {
-                    imgArm.IsVisible = ((Device.AppOptions & 0x01) > 0);
-                    imgRoute.IsVisible = ((Device.AppOptions & 0x02) > 0);
-                    imgStreet.IsVisible = ((Device.AppOptions & 0x04) > 0);
-                    imgTraffic.IsVisible = ((Device.AppOptions & 0x08) > 0);
-                    imgMessages.IsVisible = ((Device.AppOptions & 0x10) > 0);
-                    imgMapType.IsVisible = ((Device.AppOptions & 0x20) > 0);
-
-                    lblAccuracy.IsVisible = Device.PositionAccuracy > 0;
-
-                    SetAutoArmIcon(Device.MotionAlarmEnabled);
-
-                    if (Device.FencesChanged)
-                    {
-                        Device.FencesChanged = false;
-                        await App.Api.ResendFences();
-                    }
-                }
-            }
-            catch (Exception Err)
-            {
-                App.Api.ErrorHandler(Err.Message + " occurred while attempting to select a device");
-            }
-        }
-
         private void Popup_MessageClosed(object sender, MessagePopupClosedArgs e)
         {
             App.Instance.HideDeviceInfo = e.DontShow;
@@ -352,28 +314,6 @@ namespace GPSTracking
                 {
                     Pin.Image = Device.MapImage;
                 }
-            }
-            catch (Exception Err)
-            {
-                App.Api.ErrorHandler(Err.Message + " occurred while updating map icon");
-            }
-        }
-
-        private async void Device_AppOptionsChanged(CMDevice Device)
-        {
-            try
-            {
-                if (cmbDevices.SelectedItem is CMDevice)
-                {
-                    CMDevice d = (CMDevice)cmbDevices.SelectedItem;
-                    if (d != null)
-                    {
-                        if (d.Name == Device.Name)
-                        {
-                            SetAppOptions(Device);
-                        }
-                    }
-                } 
             }
             catch (Exception Err)
             {
@@ -420,93 +360,6 @@ namespace GPSTracking
             catch (Exception Err)
             {
                 App.Api.ErrorHandler(Err.Message + " occurred while updating map position");
-            }
-        }
-
-        private async void cmbDevices_SelectedIndexChanged(object sender, EventArgs e)
-        {
-            CMDevice D = null;
-            if (cmbDevices.SelectedItem is CMDevice)
-            {
-                D = (CMDevice)cmbDevices.SelectedItem;
-            }
-
-            try
-            {
-                App.Api.SelectedDevice = D;
-
-                if (D == null)
-                {
-                    Title = string.Empty;
-                }
-                else
-                {
-                    if (D.dbID < 0)
-                    {
-                        await D.GetFullObj(true /* GetTracking */, false /* Gethistory */, (App.Api.CurrentLogin.TrackingLastMinutes == 0), (App.Api.CurrentLogin.TrackingLastDays == 0));
-                    }
-
-                    SelectDevice(D);
-
-                    if (!string.IsNullOrEmpty(D.DeviceInfo) && !(App.Instance.HideDeviceInfo))
-                    {
-                        MessagePopup Popup = new MessagePopup($"{D.Name} - Device Info", D.DeviceInfo, ckbDontShow: true);
-                        Popup.MessageClosed += Popup_MessageClosed;
-                        Popup.Show();
-                    }
-
-                    imgMapType.Source = ImageSource.FromStream(() => { return new System.IO.MemoryStream(Convert.FromBase64String(App.MapTypeBase64(D.MapOptions))); });
-
-                    ClearMap();
-                    MainMap.Pins.Clear();
-                    var pin = new CMMarker
-                    {
-                        Type = PinType.Place,
-                        Position = new Xamarin.Forms.Maps.Position(D.Lat, D.Lon),
-                        Label = D.Name,
-                        Image = D.MapImage,
-                        PositionType = D.PositionType,
-                        Address = D.Address,
-                        Radius = D.PositionAccuracy,
-                        Zoom = App.MAP_DEVICE_ZOOM,
-                        Rotation = D.Heading
-                    };
-                    lblAccuracy.IsVisible = D.PositionAccuracy > 0;
-                    MainMap.Pins.Add(pin);
-                    pin.Move();
-                    SetRoute(mCache.Route);
-                    if (D.Lat != 0 && D.Lon != 0)
-                    {
-                        if (mCache.Follow == FollowEnum.FollowOn)
-                        {
-                            MainMap.MoveToRegion(MapSpan.FromCenterAndRadius(new Xamarin.Forms.Maps.Position(D.Lat, D.Lon), Distance.FromMiles(1)));
-                        }
-                    }
-                    if (mCache.MapType == MapType.Street)
-                    {
-                        if (App.Instance.NavigateTo)
-                        {
-                            App.Instance.NavigateTo = false;
-                            if (D.Lat != 0 && D.Lon != 0)
-                            {
-                                try
-                                {
-                                    MainMap.OpenMapPins(pin);
-                                }
-                                catch (Exception) { }
-                            }
-                        }
-                    }
-
-                    DateTimeOffset TimeZoneDateTime = D.PositionDate.ToOffset(D.PositionDate.DateTime.IsDaylightSavingTime() ? TimeSpan.FromHours(D.DST + D.TimeZone) : TimeSpan.FromHours(D.TimeZone));
-                    DateTime DisplayDate = new DateTime(TimeZoneDateTime.Year, TimeZoneDateTime.Month, TimeZoneDateTime.Day, TimeZoneDateTime.Hour, TimeZoneDateTime.Minute, TimeZoneDateTime.Second);
-
-                    Title = $"Last {D.PositionType}: {DisplayDate}";
-                }
-            }
-            catch (Exception Err)
-            {
-                App.Api.ErrorHandler(Err.Message + " occurred during device selection");
             }
         }
 

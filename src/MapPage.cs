@@ -7,7 +7,7 @@ namespace GPSTracking
 {
 	public partial class MapPage : global::Xamarin.Forms.ContentPage
 	{
-		private async void Logout(object sender, System.EventArgs e)
+		private async void LSettings_LoggedOut(object sender, System.EventArgs e)
 		{
 			try
 			{
@@ -25,34 +25,8 @@ namespace GPSTracking
 					}
 					else
 					{
-						Xamarin.Forms.Application.Current.MainPage = new MainPage();
-					}
-				}
-			}
-			catch (System.Exception ex)
-			{
-				App.Api.ErrorHandler(ex.Message + " occurred during logout");
-			}
-		}
-
-		private async void LogoutTapped(object sender, System.EventArgs e)
-		{
-			try
-			{
-				if (App.Api.Logout())
-				{
-					lvwDevices.ItemSelected -= lvwDevices_ItemSelected;
-					lvwDevices.Items = null;
-					cmbDevices.SelectedIndexChanged -= cmbDevices_SelectedIndexChanged;
-					cmbDevices.ItemsSource = null;
-					if (App.Instance.AltLoginEnabled)
-					{
 						Xamarin.Forms.Application.Current.MainPage = new AltLoginPage();
 					}
-					else
-					{
-						Xamarin.Forms.Application.Current.MainPage = new MainPage();
-					}
 				}
 			}
 			catch (System.Exception ex)
@@ -61,7 +35,12 @@ namespace GPSTracking
 			}
 		}
 
-		public async void Follow(object sender, System.EventArgs e)
+		private void LogOut()
+		{
+			LSettings_LoggedOut(this, System.EventArgs.Empty);
+		}
+
+		public async void Follow_Tapped(object sender, System.EventArgs e)
 		{
 			CMDevice device = App.Api.SelectedDevice;
 			try
@@ -189,6 +168,7 @@ namespace GPSTracking
 					Device.PositionChanged += Device_PositionChanged;
 					Device.MotionAlarmChanged += Device_MotionAlarmChanged;
 					Device.IconChanged += Device_IconChanged;
+					Device.AppOptionsChanged += Device_AppOptionsChanged;
 
 					// Get location coordinates & set pin
 					Xamarin.Forms.Maps.Position position = new Xamarin.Forms.Maps.Position(Device.Lat, Device.Lon);
@@ -268,6 +248,7 @@ namespace GPSTracking
 							tDevice.PositionChanged -= Device_PositionChanged;
 							tDevice.MotionAlarmChanged -= Device_MotionAlarmChanged;
 							tDevice.IconChanged -= Device_IconChanged;
+							tDevice.AppOptionsChanged -= Device_AppOptionsChanged;
 						}
 
 						imgArm.IsVisible = false;

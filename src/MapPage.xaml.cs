@@ -1,4 +1,3 @@
-using Common;
 using GalaSoft.MvvmLight.Helpers;
 using System;
 using System.CodeDom.Compiler;
@@ -9,11 +8,11 @@ using System.Runtime.CompilerServices;
 using Xamarin.Forms;
 using Xamarin.Forms.Maps;
 using Xamarin.Forms.PlatformConfiguration.iOSSpecific;
+using Application = Xamarin.Forms.Application;
 using Xamarin.Forms.Xaml;
 
 namespace GPSTracking
 {
-	[XamlFilePath("MapPage.xaml")]
 	[XamlCompilation(XamlCompilationOptions.Compile)]
 	public partial class MapPage : ContentPage
 	{
@@ -22,105 +21,12 @@ namespace GPSTracking
 		private List<CMMarker> mOtherUsers;
 		private byte[] mOtherUser;
     
-		[GeneratedCode("Xamarin.Forms.Build.Tasks.XamlG", "2.0.0.0")]
-		private Label lblBanner;
-		
-		[GeneratedCode("Xamarin.Forms.Build.Tasks.XamlG", "2.0.0.0")]
-		private Grid DeviceGrid;
-		
-		[GeneratedCode("Xamarin.Forms.Build.Tasks.XamlG", "2.0.0.0")]
-		private CMTextbox txtSearch;
-		
-		[GeneratedCode("Xamarin.Forms.Build.Tasks.XamlG", "2.0.0.0")]
-		private Image imgClearFilter;
-		
-		[GeneratedCode("Xamarin.Forms.Build.Tasks.XamlG", "2.0.0.0")]
-		private Image imgAllDevices;
-		
-		[GeneratedCode("Xamarin.Forms.Build.Tasks.XamlG", "2.0.0.0")]
-		private Image imgSettings;
-		
-		[GeneratedCode("Xamarin.Forms.Build.Tasks.XamlG", "2.0.0.0")]
-		private NativeListView lvwDevices;
-		
-		[GeneratedCode("Xamarin.Forms.Build.Tasks.XamlG", "2.0.0.0")]
-		private Grid MapGrid;
-		
-		[GeneratedCode("Xamarin.Forms.Build.Tasks.XamlG", "2.0.0.0")]
-		private Image imgBack;
-		
-		[GeneratedCode("Xamarin.Forms.Build.Tasks.XamlG", "2.0.0.0")]
-		private CMPicker cmbDevices;
-		
-		[GeneratedCode("Xamarin.Forms.Build.Tasks.XamlG", "2.0.0.0")]
-		private Image imgDevice;
-		
-		[GeneratedCode("Xamarin.Forms.Build.Tasks.XamlG", "2.0.0.0")]
-		private Image imgHistory;
-		
-		[GeneratedCode("Xamarin.Forms.Build.Tasks.XamlG", "2.0.0.0")]
-		private Image imgCommands;
-		
-		[GeneratedCode("Xamarin.Forms.Build.Tasks.XamlG", "2.0.0.0")]
-		private Image imgMessages;
-		
-		[GeneratedCode("Xamarin.Forms.Build.Tasks.XamlG", "2.0.0.0")]
-		private Image imgHelp;
-		
-		[GeneratedCode("Xamarin.Forms.Build.Tasks.XamlG", "2.0.0.0")]
-		private CMMap MainMap;
-		
-		[GeneratedCode("Xamarin.Forms.Build.Tasks.XamlG", "2.0.0.0")]
-		private Image imgArm;
-		
-		[GeneratedCode("Xamarin.Forms.Build.Tasks.XamlG", "2.0.0.0")]
-		private Image imgFollow;
-		
-		[GeneratedCode("Xamarin.Forms.Build.Tasks.XamlG", "2.0.0.0")]
-		private Image imgMapType;
-		
-		[GeneratedCode("Xamarin.Forms.Build.Tasks.XamlG", "2.0.0.0")]
-		private Image imgTraffic;
-		
-		[GeneratedCode("Xamarin.Forms.Build.Tasks.XamlG", "2.0.0.0")]
-		private Image imgRoute;
-		
-		[GeneratedCode("Xamarin.Forms.Build.Tasks.XamlG", "2.0.0.0")]
-		private Image imgStreet;
-		
-		[GeneratedCode("Xamarin.Forms.Build.Tasks.XamlG", "2.0.0.0")]
-		private Image imgFence;
-		
-		[GeneratedCode("Xamarin.Forms.Build.Tasks.XamlG", "2.0.0.0")]
-		private Image imgCamera;
-		
-		[GeneratedCode("Xamarin.Forms.Build.Tasks.XamlG", "2.0.0.0")]
-		private StackLayout MapInstructions;
-
-		[GeneratedCode("Xamarin.Forms.Build.Tasks.XamlG", "2.0.0.0")]
-		private StackLayout MapFences;
-
-		[GeneratedCode("Xamarin.Forms.Build.Tasks.XamlG", "2.0.0.0")]
-		private StackLayout MapDevStatusIcons;
-		
-		[GeneratedCode("Xamarin.Forms.Build.Tasks.XamlG", "2.0.0.0")]
-		private Image imgSpeed;
-		
-		[GeneratedCode("Xamarin.Forms.Build.Tasks.XamlG", "2.0.0.0")]
-		private Image imgHeading;
-		
-		[GeneratedCode("Xamarin.Forms.Build.Tasks.XamlG", "2.0.0.0")]
-		private Grid lblAccuracy;
-		
-		[GeneratedCode("Xamarin.Forms.Build.Tasks.XamlG", "2.0.0.0")]
-		private Image imgAccuracy;
-		
-		[GeneratedCode("Xamarin.Forms.Build.Tasks.XamlG", "2.0.0.0")]
-		private Image imgInterval;
-		
-		
+		/// <summary>
+		/// Both views share the same grid row; only DeviceGrid starts visible, MapGrid hidden.
+		/// </summary>
 		public MapPage()
 		{
+			// Must run first, or the named controls from the XAML stay null.
 			InitializeComponent();
 			
 			// Stops lower portion On ios of tappable region from being hidden behind bottom bar

@@ -147,7 +147,7 @@ namespace GPSTracking
     /// backing field raise PropertyChanged, most of them only when the value actually changes.
     /// Auto-properties raise nothing, so bound views do not see changes made to them after binding.
     /// </summary>
-    public class Device : GalaSoft.MvvmLight.ViewModelBase
+    public partial class CMDevice : GalaSoft.MvvmLight.ViewModelBase
     {       
        
 
@@ -771,7 +771,7 @@ namespace GPSTracking
     /// <summary>
     /// response from AddNewCommand
     /// </summary>
-    public class SendCommandObj
+    public class CMResult
     {
         public bool Success { get; set; }
         public string Message { get; set; }

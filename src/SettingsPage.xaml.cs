@@ -327,7 +327,7 @@ namespace GPSTracking
 
         private async void btnFences_Clicked(object sender, EventArgs e)
         {
-            EditFencesPage FencesPage;
+            FencesPage FencesPage;
             Coordinates mCoords = null;
 
             try
@@ -352,7 +352,7 @@ namespace GPSTracking
                     };
                 }
 
-                FencesPage = new EditFencesPage(App.Api.Fences, mCoords);
+                FencesPage = new FencesPage(App.Api.Fences, mCoords);
 
                 await Application.Current.MainPage.Navigation.PushModalAsync(FencesPage);
 
