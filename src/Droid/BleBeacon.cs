@@ -9,6 +9,7 @@ using Android.Runtime;
 using Common.Droid;
 using Xamarin.Forms;
 
+[assembly: Dependency(typeof(GPSTracking.Droid.BleBeacon))]
 namespace GPSTracking.Droid
 {
     /// <summary>
@@ -423,6 +424,14 @@ namespace GPSTracking.Droid
             // Sticky asks Android to restart the service if it is killed.
             return StartCommandResult.Sticky;
         }
+    }
+
+    public enum ServiceStatusEnum
+    {
+        NotRunning,
+        Starting,
+        Started,
+        Stopped
     }
 
     public class AdvertCallback : AdvertiseCallback

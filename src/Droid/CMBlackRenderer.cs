@@ -5,12 +5,11 @@ using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 using GPSTracking.Droid;
 
-[assembly: ExportRenderer(typeof(Button), typeof(CMBlackRenderer))]
+[assembly: ExportRenderer(typeof(CMBlack), typeof(CMBlackRenderer))]
 namespace GPSTracking.Droid
 {
     /// <summary>
-    /// Registered for every Xamarin.Forms Button. Another file also exports a Button renderer, and
-    /// only one of them takes effect.
+    /// Registered for CMBlack buttons.
     /// </summary>
     public class CMBlackRenderer : ButtonRenderer
     {

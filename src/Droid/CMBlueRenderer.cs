@@ -5,12 +5,11 @@ using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 using GPSTracking.Droid;
 
-[assembly: ExportRenderer(typeof(Button), typeof(CMBlueRenderer))]
+[assembly: ExportRenderer(typeof(CMBlue), typeof(CMBlueRenderer))]
 namespace GPSTracking.Droid
 {
     /// <summary>
-    /// Registered for every Button, competing with the other Button renderer. Only one registration
-    /// is used.
+    /// Registered for CMBlue buttons.
     /// </summary>
     public class CMBlueRenderer : ButtonRenderer
     {

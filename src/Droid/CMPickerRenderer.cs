@@ -7,11 +7,12 @@ using Android.Widget;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 
+[assembly: ExportRenderer(typeof(CMPicker), typeof(GPSTracking.Droid.CMPickerRenderer))]
 namespace GPSTracking.Droid
 {
     /// <summary>
-    /// Shows a CMPicker as a native Spinner filled with the names of the CMDevice items. The
-    /// picker's ItemsSource must be an ObservableCollection&lt;CMDevice&gt;, or the cast throws.
+    /// Shows a CMPicker as a native Spinner filled with the picker's item texts, and refilled when
+    /// they change.
     /// </summary>
     public class CMPickerRenderer : ViewRenderer<CMPicker, Spinner>
     {
@@ -54,8 +55,9 @@ namespace GPSTracking.Droid
                 picker.SelectedIndexChanged += Picker_SelectedIndexChanged;
             }
 
-            // Runs even when picker is null, so a null element or null ItemsSource throws here.
-            var items = ((ObservableCollection<CMDevice>)picker.ItemsSource).Select(s => { return s.Name; }).ToList();
+            // Runs even when picker is null, so a null element throws here.
+            var items = picker.Items.ToList();
+            ((System.Collections.Specialized.INotifyCollectionChanged)picker.Items).CollectionChanged += nameChanged;
             spinner = new Spinner(Context);
             // Reset because a Spinner raises ItemSelected once when its adapter is first attached.
             // That first event must not overwrite the picker's index.
@@ -91,7 +93,8 @@ namespace GPSTracking.Droid
                 {
                     if (spinner != null)
                     {
-                        var items = ((ObservableCollection<CMDevice>)picker.ItemsSource).Select(s => { return s.Name; }).ToList();
+                        var items = picker.Items.ToList();
+                        firstTime = true;
                         var adapter = new ArrayAdapter<string>(Context, Android.Resource.Layout.SimpleListItem1, items);
                         adapter.SetDropDownViewResource(Android.Resource.Layout.SimpleSpinnerDropDownItem);
                         spinner.Adapter = adapter;

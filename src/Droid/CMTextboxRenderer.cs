@@ -2,6 +2,7 @@ using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 using Android.Content;
 
+[assembly: ExportRenderer(typeof(CMTextbox), typeof(GPSTracking.Droid.CMTextboxRenderer))]
 namespace GPSTracking.Droid
 {
     public class CMTextboxRenderer : Xamarin.Forms.Platform.Android.EntryRenderer

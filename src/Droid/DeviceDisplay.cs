@@ -2,6 +2,7 @@ using System;
 using GPSTracking.Droid;
 using Android.Content.Res;
 
+[assembly: Xamarin.Forms.Dependency(typeof(GPSTracking.Droid.DeviceDisplay))]
 namespace GPSTracking.Droid
 {
     public class DeviceDisplay:IDeviceDisplay

@@ -5,6 +5,7 @@ using Android.Content;
 using Android.Locations;
 using Android.App;
 
+[assembly: Xamarin.Forms.Dependency(typeof(GPSTracking.Droid.DeviceLocation))]
 namespace GPSTracking.Droid
 {
     [BroadcastReceiver(Enabled = true)]
@@ -12,7 +13,7 @@ namespace GPSTracking.Droid
     {
         LocationManager mLocationManager;
 
-        public Location lLocation;
+        public Android.Locations.Location lLocation;
 
         /// <summary>
         /// Registers MainActivity as the listener for passive-provider updates, at most every 10 s

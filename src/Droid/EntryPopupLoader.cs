@@ -4,6 +4,7 @@ using Android.Widget;
 using GPSTracking;
 using Xamarin.Forms;
 
+[assembly: Dependency(typeof(GPSTracking.Droid.EntryPopupLoader))]
 namespace GPSTracking.Droid
 {
     public class EntryPopupLoader : IEntryPopupLoader

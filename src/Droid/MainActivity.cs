@@ -10,6 +10,7 @@ using Xamarin.Forms.Platform.Android;
 using System.Net.Http;
 using Android.Content;
 using Android.Content.PM;
+using Android.Locations;
 
 namespace GPSTracking.Droid
 {
@@ -17,8 +18,8 @@ namespace GPSTracking.Droid
     /// Handling screen size and orientation changes itself keeps the activity, and the Forms app
     /// inside it, from being recreated on rotation.
     /// </summary>
-    [Activity(Label = "GPSTracking", Icon = "@mipmap/icon", Theme = "@style/MainTheme", MainLauncher = false, ConfigurationChanges = Android.Content.PM.ConfigChanges.ScreenSize | Android.Content.PM.ConfigChanges.Orientation)]
-    public class MainActivity : FormsAppCompatActivity
+    [Activity(Label = "GPSTracking", Icon = "@mipmap/icon", Theme = "@style/MainTheme", MainLauncher = true, ConfigurationChanges = Android.Content.PM.ConfigChanges.ScreenSize | Android.Content.PM.ConfigChanges.Orientation)]
+    public class MainActivity : FormsAppCompatActivity, ILocationListener
     {        
         protected override void OnCreate(Bundle savedInstanceState)
         {
@@ -28,6 +29,7 @@ namespace GPSTracking.Droid
             // The base OnCreate must run after the tab and toolbar layouts are set, and before
             // Forms init.
             base.OnCreate(savedInstanceState);
+            Common.Droid.CMApp.MainActivity = this;
             Xamarin.Forms.Forms.Init(this, savedInstanceState);
             Xamarin.FormsMaps.Init(this, savedInstanceState);
 
@@ -40,8 +42,33 @@ namespace GPSTracking.Droid
             // Location permissions are requested on every start. The app loads without waiting for
             // the answer, so location calls may fail until the user grants permission.
             RequestPermissions(permissions, 42);
+            WebHelpers.DefaultUrl = "https://api.fleetpoint.example/";
+            ApiAccess.ResourceSource = "GPSTracking.";
             LoadApplication(new App());  
 
+        }
+
+        public override void OnRequestPermissionsResult(int requestCode, string[] permissions, Permission[] grantResults)
+        {
+            if (requestCode == 42)
+                ApiAccess.LocationAllowed = System.Array.IndexOf(grantResults, Permission.Granted) >= 0;
+        }
+
+        public void OnLocationChanged(Android.Locations.Location location)
+        {
+            App.Instance.CurrentLocation = new Coordinates { Latitude = location.Latitude, Longitude = location.Longitude };
+        }
+
+        public void OnProviderDisabled(string provider)
+        {
+        }
+
+        public void OnProviderEnabled(string provider)
+        {
+        }
+
+        public void OnStatusChanged(string provider, Availability status, Bundle extras)
+        {
         }
 
         /// <summary>

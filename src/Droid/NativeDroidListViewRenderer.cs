@@ -7,6 +7,7 @@ using GPSTracking;
 using GPSTracking.Droid;
 using Android.Content;
 
+[assembly: ExportRenderer(typeof(NativeListView), typeof(GPSTracking.Droid.NativeDroidListViewRenderer))]
 namespace GPSTracking.Droid
 {
     class NativeDroidListViewRenderer : ListViewRenderer

@@ -874,6 +874,78 @@ namespace GPSTracking.Droid {
 			private Drawable() {
 			}
 		}
+		
+		public class Id {
+			
+			public const int GPSAccuracyText = 2131034119;
+			
+			public const int imageBattery = 2131034121;
+			
+			public const int imageMain = 2131034112;
+			
+			public const int imageStatus = 2131034114;
+			
+			public const int textAddress = 2131034117;
+			
+			public const int textAux = 2131034118;
+			
+			public const int textBattery = 2131034122;
+			
+			public const int textCommand = 2131034116;
+			
+			public const int textName = 2131034113;
+			
+			public const int textStatus = 2131034115;
+			
+			public const int textTime = 2131034120;
+			
+			static Id() {
+				global::Android.Runtime.ResourceIdManager.UpdateIdValues();
+			}
+			
+			private Id() {
+			}
+		}
+		
+		public class Layout {
+			
+			public const int NativeAndroidListViewCell = 2130903040;
+			
+			public const int Tabbar = 2130903041;
+			
+			public const int Toolbar = 2130903042;
+			
+			static Layout() {
+				global::Android.Runtime.ResourceIdManager.UpdateIdValues();
+			}
+			
+			private Layout() {
+			}
+		}
+		
+		public class Mipmap {
+			
+			public const int icon = 2130837504;
+			
+			static Mipmap() {
+				global::Android.Runtime.ResourceIdManager.UpdateIdValues();
+			}
+			
+			private Mipmap() {
+			}
+		}
+		
+		public class Style {
+			
+			public const int MainTheme = 2130968576;
+			
+			static Style() {
+				global::Android.Runtime.ResourceIdManager.UpdateIdValues();
+			}
+			
+			private Style() {
+			}
+		}
 	}
 }
 #pragma warning restore 1591
