@@ -1,0 +1,62 @@
+using System;
+using System.IO;
+using DeviceStandIn;
+using TrackingServer;
+
+namespace GPSTracking.Tests
+{
+    /// <summary>
+    /// One run of the app from its launcher on the device stand-in, against a fresh tracking
+    /// server stand-in on a free loopback port.
+    /// </summary>
+    public sealed class Phone : IDisposable
+    {
+        public RunningServer Server { get; }
+        public Driver Device { get; private set; }
+        public string DataDir { get; } = Path.Combine(Path.GetTempPath(), "gpstracking-test-" + Guid.NewGuid().ToString("N"));
+
+        public Phone()
+        {
+            Server = TrackingServer.Server.StartAsync("http://127.0.0.1:0").GetAwaiter().GetResult();
+            Device = Driver.Launch(DataDir);
+            Device.WaitForText("[AltLoginPage]");
+        }
+
+        /// <summary>Closes the app and starts it again on the same phone.</summary>
+        public void Restart()
+        {
+            Device.Dispose();
+            Device = Driver.Launch(DataDir);
+            Device.WaitForText("[AltLoginPage]");
+        }
+
+        /// <summary>Points the app at the server through its own hidden page.</summary>
+        public Phone PointAtServer(string url = null)
+        {
+            Device.Tap("imgLogo", 8);
+            Device.WaitForText("[ServerUrlPage]");
+            Device.Type("txtCustom", url ?? Server.BaseUrl);
+            Device.Tap("OK");
+            Device.WaitForText("[AltLoginPage]");
+            return this;
+        }
+
+        public Phone SignIn(string user = "demo", string password = "demo123")
+        {
+            PointAtServer();
+            Device.Type("txtUsername", user);
+            Device.Type("txtPassword", password);
+            Device.Tap("loginbtn");
+            if (!Device.WaitForText("textName", 15))
+                throw new Exception("No device list after sign-in:\n" + Device.Screen());
+            return this;
+        }
+
+        public void Dispose()
+        {
+            Device.Dispose();
+            Server.DisposeAsync().AsTask().GetAwaiter().GetResult();
+            try { Directory.Delete(DataDir, true); } catch (IOException) { }
+        }
+    }
+}
