@@ -77,8 +77,9 @@ namespace DeviceStandIn
             Phone.Ui.Invoke(work);
         }
 
-        // A visible element of the top page by its x:Name, else by the text it shows. While a
-        // dialog is open the page cannot be reached, as on the phone.
+        // A visible element of the top page by its x:Name, else by the text it shows, else the
+        // first of that kind (an unnamed Switch). While a dialog is open the page cannot be
+        // reached, as on the phone.
         public Element Find(string name)
         {
             return OnUi(() =>
@@ -100,7 +101,8 @@ namespace DeviceStandIn
             var names = DeviceStandIn.Screen.Names(page);
             var visible = Visible(page).ToList();
             return visible.FirstOrDefault(e => names.TryGetValue(e, out var n) && n == name)
-                ?? visible.FirstOrDefault(e => (e as Button)?.Text == name || (e as Label)?.Text == name);
+                ?? visible.FirstOrDefault(e => (e as Button)?.Text == name || (e as Label)?.Text == name)
+                ?? visible.FirstOrDefault(e => !names.ContainsKey(e) && e.GetType().Name == name);
         }
 
         public T Find<T>(string name) where T : Element
