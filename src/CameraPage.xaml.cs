@@ -41,8 +41,7 @@ namespace GPSTracking
                 BackTap.Tapped += Menu_Tapped;
                 imgMenu.GestureRecognizers.Add(BackTap);
 
-                // The handler is never removed in this class, so the page keeps receiving stream
-                // events after it is closed.
+                // Removed again when the page disappears, so a closed page starts no player.
                 App.Api.StreamAvailable += Api_StreamAvailable;
 
                 // A false result leaves the list unset. The timer below still starts polling.
@@ -256,6 +255,7 @@ namespace GPSTracking
             {
                 // Clearing this flag stops the one-second camera poll on its next tick.
                 mLoaded = false;
+                App.Api.StreamAvailable -= Api_StreamAvailable;
 
                 if (vlcStream.MediaPlayer != null && vlcStream.MediaPlayer.State != VLCState.Stopped)
                 {
