@@ -424,11 +424,6 @@ namespace GPSTracking
 
 		void ContentPage_Disappearing(object sender, EventArgs e)
 		{
-			// Leaving this page also pops any modal that is still open.
-			if (Application.Current.MainPage.Navigation.ModalStack.Count > 0)
-			{
-				Application.Current.MainPage.Navigation.PopModalAsync();
-			}
 		}
 
 		void Edit_Clicked(object sender, EventArgs e)
@@ -461,13 +456,6 @@ namespace GPSTracking
 					{
 						await Application.Current.MainPage.DisplayAlert("", "Fence successfully deleted", "OK");
 						RefreshFences();
-					}
-
-					// This runs even when the delete fails, and RefreshFences is not awaited, so
-					// the last item of the list held at this moment is selected.
-					if (mFences.Count > 0)
-					{
-						lvwFences.SelectedItem = mFences[mFences.Count - 1];
 					}
 				}
 			}
@@ -505,6 +493,11 @@ namespace GPSTracking
 					if (lFenceID > 0 && mFences.Exists(x => x.DBID == lFenceID))
 					{
 						lvwFences.SelectedItem = mFences.Find(x => x.DBID == lFenceID);
+					}
+					else if (mFences.Count > 0)
+					{
+						// The selected fence is gone (deleted), so the last one is selected.
+						lvwFences.SelectedItem = mFences[mFences.Count - 1];
 					}
 				}
 			}
@@ -611,9 +604,9 @@ namespace GPSTracking
 		{
 			if (mNewFence != null && IsEditing)
 			{
-				// Radius 100 marks a circle and 0 a polygon; only an unsaved new fence can change
-				// shape.
-				mNewFence.Radius = chkCircle.IsToggled ? 100 : 0;
+				// A 100 m radius marks a circle and 0 a polygon; only an unsaved new fence can
+				// change shape.
+				mNewFence.RadiusMetres = chkCircle.IsToggled ? 100 : 0;
 				FencesMap.SetFenceType(mNewFence, chkCircle.IsToggled);
 			}
 		}
