@@ -33,6 +33,7 @@ namespace GPSTracking
                 LTap.Tapped += LTap_Tapped;
                 imgLogo.GestureRecognizers.Add(LTap);
                 mCache = await App.Api.Storage.LoadFromStorage();
+                App.Api.ApiTimeout = mCache.Timeout;
                 InitializeBLE();
                 if (mCache.MapIconZoom == 0)
                 {
@@ -116,6 +117,7 @@ namespace GPSTracking
                         if (lBle != null)
                         {
                             lBle.AdvertisingMode = mCache.BleMode;
+                            lBle.PowerLevel = mCache.PowerMode;
                             lBle.Start(lAccount.BLEUID, lAccount.BLEMaj, lAccount.BLEMin);
                         }
                     }

@@ -256,6 +256,8 @@ namespace GPSTracking
             {
                 if(!mLoading)
                 {
+                    // Read again, as the advert page may have stored a new mode since this page loaded.
+                    mCache = await App.Api.Storage.LoadFromStorage();
                     // The cache flag is set before InitializeBLE because that method reads
                     // mCache.IsBleTag to decide whether to start or stop advertising.
                     mCache.IsBleTag = chkBle.IsToggled;

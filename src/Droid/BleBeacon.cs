@@ -13,8 +13,8 @@ using Xamarin.Forms;
 namespace GPSTracking.Droid
 {
     /// <summary>
-    /// Front end for BleBeaconService. Start and Stop calls made before the service has attached
-    /// itself are queued in PendingCommands.
+    /// Front end for BleBeaconService. Start, Stop, mode and power calls made before the service
+    /// has attached itself are queued in PendingCommands.
     /// </summary>
     public class BleBeacon : IBle
     {
@@ -22,6 +22,8 @@ namespace GPSTracking.Droid
         string mUID;
         int mMajor;
         int mMinor;
+        int mMode;
+        int mPower;
         AdvertCallback mAdvertCallback;
         ServiceStatusEnum mServiceStatus;
         public BleBeacon()
@@ -97,7 +99,7 @@ namespace GPSTracking.Droid
                 mUID = UID;
                 mMajor = Major;
                 mMinor = Minor;
-                if (mServiceStatus == ServiceStatusEnum.NotRunning)
+                if (mServiceStatus == ServiceStatusEnum.NotRunning || mServiceStatus == ServiceStatusEnum.Stopped)
                 {
                     StartService();
                 }
@@ -155,8 +157,7 @@ namespace GPSTracking.Droid
         public List<int> PendingCommands { get; }
 
         /// <summary>
-        /// Until the service attaches, reads return 0 and writes are dropped rather than held for
-        /// later.
+        /// Until the service attaches, reads return 0 and writes are queued like Start and Stop.
         /// </summary>
         public int AdvertisingMode
         {
@@ -176,6 +177,11 @@ namespace GPSTracking.Droid
                 if (this.ServiceInstance != null)
                 {
                     ServiceInstance.AdvertisingMode = value;
+                }
+                else
+                {
+                    mMode = value;
+                    PendingCommands.Add(2);
                 }
             }
         }
@@ -198,6 +204,11 @@ namespace GPSTracking.Droid
                 {
                     ServiceInstance.PowerLevel = value;
                 }
+                else
+                {
+                    mPower = value;
+                    PendingCommands.Add(3);
+                }
             }
         }
         /// <summary>
@@ -217,6 +228,12 @@ namespace GPSTracking.Droid
                             break;
                         case 1:
                             ServiceInstance.Stop();
+                            break;
+                        case 2:
+                            ServiceInstance.AdvertisingMode = mMode;
+                            break;
+                        case 3:
+                            ServiceInstance.PowerLevel = mPower;
                             break;
                     }
 
