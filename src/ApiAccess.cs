@@ -1083,7 +1083,7 @@ namespace GPSTracking
             }
             catch (HttpRequestException e)
             {
-                ErrorHandler(mLogin.FailToComText);
+                ErrorHandler(mLogin?.FailToComText ?? "Failed to communicate with the server.  Make sure you have an internet connection and try again");
             }
             catch (Exception e)
             {
