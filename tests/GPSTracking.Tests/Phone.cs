@@ -38,6 +38,8 @@ namespace GPSTracking.Tests
             Device.Type("txtCustom", url ?? Server.BaseUrl);
             Device.Tap("OK");
             Device.WaitForText("[AltLoginPage]");
+            // The page stores the address after the pop, once it has read the cache.
+            Device.WaitFor(() => App.Api.ApiUrl == (url ?? Server.BaseUrl), 2);
             return this;
         }
 
