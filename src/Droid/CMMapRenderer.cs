@@ -111,7 +111,7 @@ namespace GPSTracking.Droid
                 else
                 {
                     Fence f = null;
-                    foreach (var fence in mMap.Fences)
+                    foreach (var fence in mMap.Fences ?? new List<Fence>())
                         if (fence.Path.Count == 1)
                         {
                             if (e.Marker.Position.Latitude == fence.Path[0].Latitude && e.Marker.Position.Longitude == fence.Path[0].Longitude)
