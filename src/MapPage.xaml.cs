@@ -332,7 +332,9 @@ namespace GPSTracking
 		}
 		private void MainMap_DeviceSelected(CMDevice Device)
 		{
-			SelectDevice(Device);
+			// Through the picker, as a list row does: SelectDevice sets the picker, whose change
+			// would select the device a second time
+			cmbDevices.SelectedItem = Device;
 		}
 		private void Api_DebugMessage(string Message)
 		{
