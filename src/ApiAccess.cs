@@ -190,6 +190,14 @@ namespace GPSTracking
                     {
                         mAllDevices.Add(cmDevice);
                     }
+                    // Devices that a later poll adds join the list too
+                    Devices.CollectionChanged += (sender, e) =>
+                    {
+                        foreach (CMDevice cmDevice in e.NewItems)
+                        {
+                            mAllDevices.Add(cmDevice);
+                        }
+                    };
                 }
                 return mAllDevices;
             }

@@ -37,6 +37,19 @@ namespace GPSTracking.Droid
                     obj.PropertyChanged += Obj_PropertyChanged;
                 }
             }
+            // Devices that a later poll adds get their rows too
+            if (view.Items is System.Collections.Specialized.INotifyCollectionChanged lItems)
+            {
+                lItems.CollectionChanged += (sender, e) =>
+                {
+                    Items = (IEnumerable<CMDevice>)sender;
+                    foreach (CMDevice obj in e.NewItems)
+                    {
+                        obj.PropertyChanged += Obj_PropertyChanged;
+                    }
+                    NotifyDataSetChanged();
+                };
+            }
                
             var bytes = GetDefaultImage;
             // Fallback bitmap used whenever a status, main or battery image cannot be resolved.

@@ -29,7 +29,7 @@ namespace GPSTracking.Droid
             if (e.NewElement != null)
             {
                 // A new adapter is built whenever the element or its Items change. The adapter
-                // captures the items at construction.
+                // captures the items at construction and takes in devices added to them later.
                 Control.Adapter = new NativeAndroidListViewAdapter(Xamarin.Forms.Forms.Context as Activity, (e.NewElement as NativeListView));
                 Control.ItemClick += OnItemClick;
             }
