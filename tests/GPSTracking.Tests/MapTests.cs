@@ -13,12 +13,16 @@ namespace GPSTracking.Tests
     /// </summary>
     public class MapTests
     {
-        // Signed in, the list showing and the page's cache loaded.
         private static Phone SignedIn()
         {
-            Phone lPhone = new Phone().SignIn();
-            lPhone.Device.Wait(0.5);
-            return lPhone;
+            return Loaded(new Phone().SignIn());
+        }
+
+        // The map page has read its stored map options (it sets imgFollow from them).
+        private static Phone Loaded(Phone Phone)
+        {
+            Assert.True(Phone.Device.WaitFor(() => (Phone.Device.TopPage.FindByName("imgFollow") as Xamarin.Forms.Image)?.Source is Xamarin.Forms.StreamImageSource));
+            return Phone;
         }
 
         private static T OnServer<T>(Phone Phone, System.Func<State, T> Work)
@@ -56,6 +60,7 @@ namespace GPSTracking.Tests
             Assert.Contains("4: imageMain \"device icon\" | textName \"Boat 5\" | imageStatus circle5cb85c | textStatus \"Parked\"", Text(phone));
 
             device.Sleep();
+            device.Wait(1);
             OnServer(phone, s => s.Phone(1).Lat = 99);
             device.Wait(6);
             Assert.Equal(99, OnServer(phone, s => s.Phone(1).Lat));
@@ -144,10 +149,9 @@ namespace GPSTracking.Tests
             Assert.Contains("imgFollow Image \"follow off\"", Text(phone));
             device.Tap("imgFollow");
 
+            device.Wait(1);
             phone.Restart();
-            phone.SignIn();
-            device = phone.Device;
-            device.Wait(0.5);
+            device = Loaded(phone.SignIn()).Device;
             device.Select("lvwDevices", 3);
             string screen = Text(phone);
             Assert.Contains("hybrid, traffic on", screen);
@@ -156,6 +160,7 @@ namespace GPSTracking.Tests
             Assert.True(device.WaitForText("marker \"Alice phone\" 51.501000,-0.141000 icon \"other user\" 128x128", 8));
             device.Tap("imgBack");
             device.Tap("imgSettings");
+            Assert.True(device.WaitForText("*2 100%"));
             device.Pick("cmbMapIcon", "150%");
             device.Tap("imgBack");
             device.Select("lvwDevices", 3);
@@ -249,6 +254,7 @@ namespace GPSTracking.Tests
             device.Tap("imgSettings");
             device.Tap("btnLogout");
             Assert.Contains("[AltLoginPage]", Text(phone));
+            device.Wait(1);
             OnServer(phone, s => s.Phone(1).Lat = 99);
             device.Wait(6);
             Assert.Equal(99, OnServer(phone, s => s.Phone(1).Lat));
