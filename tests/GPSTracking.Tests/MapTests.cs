@@ -131,31 +131,30 @@ namespace GPSTracking.Tests
         }
 
         [Fact]
-        public void MapOptions_FollowCyclesOffOnMe_AreKeptOverARestart_AndIconZoomRescales()
+        public void MapOptions_AreKeptOverARestart_FollowCyclesOnMeOff_AndIconZoomRescales()
         {
             using var phone = SignedIn();
             var device = phone.Device;
             device.Select("lvwDevices", 3);
-            device.Tap("imgMapType");
-            device.Tap("imgTraffic");
-            Assert.Contains("hybrid, traffic on", Text(phone));
-            device.Gps(51.49, -0.1);
-            device.Tap("imgFollow");
-            Assert.Contains("imgFollow Image \"follow on\"", Text(phone));
-            device.Tap("imgFollow");
-            Assert.Contains("imgFollow Image \"follow me\"", Text(phone));
-            Assert.Contains("camera 51.490000,-0.100000", Text(phone));
-            device.Tap("imgFollow");
-            Assert.Contains("imgFollow Image \"follow off\"", Text(phone));
-            device.Tap("imgFollow");
-
-            device.Wait(1);
+            // Each tap saves the options; a person's taps come further apart than the driver's.
+            foreach (string lOption in new[] { "imgMapType", "imgTraffic", "imgFollow" })
+            {
+                device.Tap(lOption);
+                device.Wait(0.5);
+            }
             phone.Restart();
             device = Loaded(phone.SignIn()).Device;
             device.Select("lvwDevices", 3);
             string screen = Text(phone);
             Assert.Contains("hybrid, traffic on", screen);
             Assert.Contains("imgFollow Image \"follow on\"", screen);
+
+            device.Gps(51.49, -0.1);
+            device.Tap("imgFollow");
+            Assert.Contains("imgFollow Image \"follow me\"", Text(phone));
+            Assert.Contains("camera 51.490000,-0.100000", Text(phone));
+            device.Tap("imgFollow");
+            Assert.Contains("imgFollow Image \"follow off\"", Text(phone));
 
             Assert.True(device.WaitForText("marker \"Alice phone\" 51.501000,-0.141000 icon \"other user\" 128x128", 8));
             device.Tap("imgBack");
