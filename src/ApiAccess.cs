@@ -270,7 +270,7 @@ namespace GPSTracking
                     else
                     {
                         Cache.Account = null;
-                        Cache.Logins.RemoveAll(x => x.Username == Username);
+                        Cache.Logins?.RemoveAll(x => x.Username == Username);
                     }
 
                     PushSettings = Cache.PushSettings;

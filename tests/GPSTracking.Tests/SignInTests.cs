@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using Xunit;
 
@@ -34,9 +35,10 @@ namespace GPSTracking.Tests
             Assert.Empty(phone.Device.Errors);
 
             phone.Restart();
-            Assert.Equal(phone.Server.BaseUrl, App.Api.ApiUrl);
+            Assert.True(phone.Device.WaitFor(() => App.Api.ApiUrl == phone.Server.BaseUrl));
 
             phone.Device.Tap("imgLogo", 8);
+            phone.Device.Wait(1);
             phone.Device.Toggle("chkAppSettings");
             Assert.Contains("btnBle", phone.Device.Screen());
         }
@@ -51,6 +53,8 @@ namespace GPSTracking.Tests
             phone.Device.Tap("loginbtn");
             Assert.True(phone.Device.WaitForText("Invalid login details"));
 
+            // A stored cache without the list of remembered logins still signs in.
+            File.WriteAllText(Path.Combine(phone.DataDir, "CMStorage", "CMStorage.json"), "{\"ApiUrl\":\"" + phone.Server.BaseUrl + "\"}");
             phone.Device.Type("txtPassword", "demo123");
             phone.Device.Tap("loginbtn");
             Assert.True(phone.Device.WaitForText("textName \"Van 1\"", 15), phone.Device.Screen());
