@@ -122,13 +122,8 @@ namespace TrackingServer
 
         public IResult GetDeviceData(HttpRequest r)
         {
-            lock (mState.Sync)
+            return Signed(r, account =>
             {
-                Account account = SignedIn(r);
-                if (account == null)
-                {
-                    return NoSession();
-                }
                 PhoneReport phone = mState.Phone(account.AccountID);
                 phone.Serial = Q(r, "Serial") ?? phone.Serial;
                 phone.PushToken = Q(r, "PushToken");
@@ -136,44 +131,30 @@ namespace TrackingServer
                 phone.Lat = Number(Q(r, "Lat"));
                 phone.Lon = Number(Q(r, "Lon"));
                 return Json(new { account.AccountID, SessionID = Q(r, "SessionID"), Devices = mState.DevicesOf(account.AccountID) });
-            }
+            });
         }
 
         public IResult GetOtherUsers(HttpRequest r)
         {
-            lock (mState.Sync)
+            return Signed(r, account =>
             {
-                Account account = SignedIn(r);
-                if (account == null)
-                {
-                    return NoSession();
-                }
                 PhoneReport phone = mState.Phone(account.AccountID);
                 phone.Lat = Number(Q(r, "Lat"));
                 phone.Lon = Number(Q(r, "Lon"));
                 return Json(mState.OtherUsers.TryGetValue(account.AccountID, out List<AppUser> users) ? users : new List<AppUser>());
-            }
+            });
         }
 
         public IResult GetFences(HttpRequest r)
         {
-            lock (mState.Sync)
-            {
-                Account account = SignedIn(r);
-                return account == null ? NoSession() : Json(mState.Fences.Where(f => f.AccountID == account.AccountID).ToList());
-            }
+            return Signed(r, account => Json(mState.Fences.Where(f => f.AccountID == account.AccountID).ToList()));
         }
 
         public async Task<IResult> UpdateFence(HttpRequest r)
         {
             Fence fence = await Body<Fence>(r);
-            lock (mState.Sync)
+            return Signed(r, account =>
             {
-                Account account = SignedIn(r);
-                if (account == null)
-                {
-                    return NoSession();
-                }
                 if (fence == null)
                 {
                     return Results.BadRequest();
@@ -201,60 +182,31 @@ namespace TrackingServer
                     mState.Fences[mState.Fences.IndexOf(existing)] = fence;
                 }
                 return Json(true);
-            }
+            });
         }
 
         public IResult GetHistory(HttpRequest r)
         {
-            lock (mState.Sync)
+            return ForDevice(r, "DevicedbId", (account, device) =>
             {
-                Account account = SignedIn(r);
-                if (account == null)
-                {
-                    return NoSession();
-                }
-                Device device = DeviceOf(account, Q(r, "DevicedbId"));
-                if (device == null)
-                {
-                    return NoDevice();
-                }
                 if (!DateTime.TryParseExact(Q(r, "Date"), "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime day))
                 {
                     return Results.BadRequest();
                 }
                 List<HistoryRecord> records = mState.History.TryGetValue(device.DbID, out List<HistoryRecord> all) ? all : new List<HistoryRecord>();
                 return Json(records.Where(h => DateTime.Parse(h.Dt, CultureInfo.InvariantCulture).Date == day).ToList());
-            }
+            });
         }
 
         public IResult GetCommands(HttpRequest r)
         {
-            lock (mState.Sync)
-            {
-                Account account = SignedIn(r);
-                if (account == null)
-                {
-                    return NoSession();
-                }
-                Device device = DeviceOf(account, Q(r, "DBID"));
-                return device == null ? NoDevice() : Json(CommandsOf(device));
-            }
+            return ForDevice(r, "DBID", (account, device) => Json(CommandsOf(device)));
         }
 
         public IResult SendCommand(HttpRequest r)
         {
-            lock (mState.Sync)
+            return ForDevice(r, "DBID", (account, device) =>
             {
-                Account account = SignedIn(r);
-                if (account == null)
-                {
-                    return NoSession();
-                }
-                Device device = DeviceOf(account, Q(r, "DBID"));
-                if (device == null)
-                {
-                    return NoDevice();
-                }
                 if (!string.IsNullOrEmpty(device.CommandPassword) && device.CommandPassword != Q(r, "CommandPassword"))
                 {
                     return Json(new { Success = false, Message = "Incorrect command password" });
@@ -268,30 +220,20 @@ namespace TrackingServer
                 mState.SentCommands.Add(new SentCommand { DeviceID = device.DbID, CommandID = command.CommandID, CommandName = command.CommandName, SentAt = now });
                 device.LastCommandText = $"{command.CommandName} sent {now.ToString("dd/MM/yyyy HH:mm:ss", CultureInfo.InvariantCulture)}";
                 return Json(new { Success = true, Message = $"{command.CommandName} sent to {device.Name}" });
-            }
+            });
         }
 
         public IResult ArmDevice(HttpRequest r)
         {
-            lock (mState.Sync)
+            return ForDevice(r, "DBID", (account, device) =>
             {
-                Account account = SignedIn(r);
-                if (account == null)
-                {
-                    return NoSession();
-                }
-                Device device = DeviceOf(account, Q(r, "DBID"));
-                if (device == null)
-                {
-                    return NoDevice();
-                }
                 if (device.AutoArmActive || !bool.TryParse(Q(r, "Arm"), out bool arm))
                 {
                     return Json(false);
                 }
                 device.MotionAlarmEnabled = arm;
                 return Json(true);
-            }
+            });
         }
 
         // A straight line of ten evenly spaced points from Start to Finish.
@@ -321,32 +263,22 @@ namespace TrackingServer
 
         public IResult ChangePassword(HttpRequest r)
         {
-            lock (mState.Sync)
+            return Signed(r, account =>
             {
-                Account account = SignedIn(r);
-                if (account == null)
-                {
-                    return NoSession();
-                }
                 if (account.Password != (Q(r, "OldPassword") ?? ""))
                 {
                     return Results.Text("Old password incorrect", "text/plain", statusCode: 401);
                 }
                 account.Password = Q(r, "NewPassword") ?? "";
                 return Json(true);
-            }
+            });
         }
 
         public async Task<IResult> UpdateAccount(HttpRequest r)
         {
             Account sent = await Body<Account>(r);
-            lock (mState.Sync)
+            return Signed(r, account =>
             {
-                Account account = SignedIn(r);
-                if (account == null)
-                {
-                    return NoSession();
-                }
                 if (sent == null)
                 {
                     return Results.BadRequest();
@@ -355,24 +287,14 @@ namespace TrackingServer
                 account.DistanceUnits = sent.DistanceUnits ?? account.DistanceUnits;
                 account.DateFormat = sent.DateFormat ?? account.DateFormat;
                 return Json(true);
-            }
+            });
         }
 
         public async Task<IResult> UpdateDevice(HttpRequest r)
         {
             DeviceSettings settings = await Body<DeviceSettings>(r);
-            lock (mState.Sync)
+            return ForDevice(r, "DevicedbID", (account, device) =>
             {
-                Account account = SignedIn(r);
-                if (account == null)
-                {
-                    return NoSession();
-                }
-                Device device = DeviceOf(account, Q(r, "DevicedbID"));
-                if (device == null)
-                {
-                    return NoDevice();
-                }
                 if (settings == null)
                 {
                     return Results.BadRequest();
@@ -385,23 +307,13 @@ namespace TrackingServer
                 device.AlertContacts = settings.AlertContacts;
                 device.MaxSpeed = settings.MaxSpeed;
                 return Json(true);
-            }
+            });
         }
 
         public IResult GetUserMessages(HttpRequest r)
         {
-            lock (mState.Sync)
+            return ForDevice(r, "dbID", (account, device) =>
             {
-                Account account = SignedIn(r);
-                if (account == null)
-                {
-                    return NoSession();
-                }
-                Device device = DeviceOf(account, Q(r, "dbID"));
-                if (device == null)
-                {
-                    return NoDevice();
-                }
                 if (!DateTime.TryParseExact(Q(r, "DTFrom"), "yyyyMMdd", CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime from)
                     || !DateTime.TryParseExact(Q(r, "DTTo"), "yyyyMMdd", CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime to))
                 {
@@ -413,38 +325,19 @@ namespace TrackingServer
                     DateTime added = DateTime.ParseExact(m.DateAdded, "dd/MM/yyyy HH:mm:ss", CultureInfo.InvariantCulture).Date;
                     return added >= from && added <= to;
                 }).ToList());
-            }
+            });
         }
 
         // A device without cameras gets a camera model with no channels.
         public IResult CheckLiveView(HttpRequest r)
         {
-            lock (mState.Sync)
-            {
-                Account account = SignedIn(r);
-                if (account == null)
-                {
-                    return NoSession();
-                }
-                Device device = DeviceOf(account, Q(r, "AssetID"));
-                return device == null ? NoDevice() : Json(CameraOf(device) ?? new Camera());
-            }
+            return ForDevice(r, "AssetID", (account, device) => Json(CameraOf(device) ?? new Camera()));
         }
 
         public IResult StartLiveStream(HttpRequest r)
         {
-            lock (mState.Sync)
+            return ForDevice(r, "ASsetID", (account, device) =>
             {
-                Account account = SignedIn(r);
-                if (account == null)
-                {
-                    return NoSession();
-                }
-                Device device = DeviceOf(account, Q(r, "ASsetID"));
-                if (device == null)
-                {
-                    return NoDevice();
-                }
                 Channel channel = CameraOf(device)?.Channels.FirstOrDefault(c => c.CamID.ToString(CultureInfo.InvariantCulture) == Q(r, "Channel"));
                 if (channel == null)
                 {
@@ -453,21 +346,12 @@ namespace TrackingServer
                 channel.Status = 1;
                 channel.FullStream = $"{BaseUrl(r)}stream/{device.DbID}/{channel.CamID}.y4m";
                 return Json(true);
-            }
+            });
         }
 
         public IResult RequestCameraViewUrl(HttpRequest r)
         {
-            lock (mState.Sync)
-            {
-                Account account = SignedIn(r);
-                if (account == null)
-                {
-                    return NoSession();
-                }
-                Device device = DeviceOf(account, Q(r, "AssetID"));
-                return device == null ? NoDevice() : Json($"{BaseUrl(r)}camview/{device.DbID}");
-            }
+            return ForDevice(r, "AssetID", (account, device) => Json($"{BaseUrl(r)}camview/{device.DbID}"));
         }
 
         public IResult GetMyName(HttpRequest r)
@@ -577,6 +461,26 @@ namespace TrackingServer
                 Device device = mState.Device(asset);
                 return device != null && CameraOf(device)?.Channels.Any(c => c.CamID == channel && c.Status == 1) == true;
             }
+        }
+
+        // Runs work under the state's lock for the signed-in account the query names.
+        private IResult Signed(HttpRequest r, Func<Account, IResult> work)
+        {
+            lock (mState.Sync)
+            {
+                Account account = SignedIn(r);
+                return account == null ? NoSession() : work(account);
+            }
+        }
+
+        // The same, for one of the account's devices, named by the query key.
+        private IResult ForDevice(HttpRequest r, string key, Func<Account, Device, IResult> work)
+        {
+            return Signed(r, account =>
+            {
+                Device device = DeviceOf(account, Q(r, key));
+                return device == null ? NoDevice() : work(account, device);
+            });
         }
 
         private Account SignedIn(HttpRequest r)
