@@ -424,6 +424,11 @@ namespace GPSTracking
 
 		void ContentPage_Disappearing(object sender, EventArgs e)
 		{
+			// When an iOS swipe closed this page, pop its modal, which the swipe left open.
+			if (ApiAccess.IsIOSSwipe && Application.Current.MainPage.Navigation.ModalStack.Count > 0)
+			{
+				Application.Current.MainPage.Navigation.PopModalAsync();
+			}
 		}
 
 		void Edit_Clicked(object sender, EventArgs e)

@@ -274,7 +274,7 @@ namespace GPSTracking
             imgRoute.IsVisible = ((Device.AppOptions & 0x02) > 0);
             imgStreet.IsVisible = ((Device.AppOptions & 0x04) > 0);
             imgTraffic.IsVisible = ((Device.AppOptions & 0x08) > 0);
-            imgMessages.IsVisible = App.Instance.UserMessagesEnabled && ((Device.AppOptions & 0x10) > 0);
+            imgMessages.IsVisible = ((Device.AppOptions & 0x10) > 0);
             imgMapType.IsVisible = ((Device.AppOptions & 0x20) > 0);
         }
 

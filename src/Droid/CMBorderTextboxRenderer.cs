@@ -5,11 +5,11 @@ using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 using GPSTracking.Droid;
 
-[assembly: ExportRenderer(typeof(CMBorderTextbox), typeof(CMBorderTextboxRenderer))]
+[assembly: ExportRenderer(typeof(Entry), typeof(CMBorderTextboxRenderer))]
 namespace GPSTracking.Droid
 {
     /// <summary>
-    /// Registered for CMBorderTextbox, replacing its underline with a rounded outline.
+    /// Registered for every Xamarin.Forms Entry, replacing its underline with a rounded outline.
     /// </summary>
     public class CMBorderTextboxRenderer : EntryRenderer
     {

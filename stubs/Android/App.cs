@@ -132,35 +132,25 @@ namespace Android.App
         public NotificationChannel(string id, string name, NotificationImportance importance)
         {
             Id = id;
-            Name = name;
-            Importance = importance;
         }
 
         public string Id { get; }
-        public string Name { get; }
-        public NotificationImportance Importance { get; }
     }
 
     public class NotificationManager : Java.Lang.Object
     {
-        public Dictionary<string, NotificationChannel> Channels { get; } = new Dictionary<string, NotificationChannel>();
-
         // The notifications on the status bar, by id.
         public SortedDictionary<int, Notification> Shown { get; } = new SortedDictionary<int, Notification>();
 
+        // Channels only group notifications in the phone's settings, which this phone has none of.
         public void CreateNotificationChannel(NotificationChannel channel)
         {
-            Channels[channel.Id] = channel;
         }
     }
 
     public class Notification : Java.Lang.Object
     {
-        public string ChannelId { get; private set; }
         public string ContentText { get; private set; }
-        public int SmallIcon { get; private set; }
-        public PendingIntent ContentIntent { get; private set; }
-        public bool Ongoing { get; private set; }
 
         public class Builder
         {
@@ -168,7 +158,6 @@ namespace Android.App
 
             public Builder(Context context, string channelId)
             {
-                mNotification.ChannelId = channelId;
             }
 
             public Builder SetContentText(string text)
@@ -177,21 +166,19 @@ namespace Android.App
                 return this;
             }
 
+            // The status bar here shows only the text: no icon, no tap, nothing to swipe away.
             public Builder SetSmallIcon(int icon)
             {
-                mNotification.SmallIcon = icon;
                 return this;
             }
 
             public Builder SetContentIntent(PendingIntent intent)
             {
-                mNotification.ContentIntent = intent;
                 return this;
             }
 
             public Builder SetOngoing(bool ongoing)
             {
-                mNotification.Ongoing = ongoing;
                 return this;
             }
 
@@ -210,11 +197,9 @@ namespace Android.App
 
     public class PendingIntent : Java.Lang.Object
     {
-        public Intent Intent { get; private set; }
-
         public static PendingIntent GetActivity(Context context, int requestCode, Intent intent, PendingIntentFlags flags)
         {
-            return new PendingIntent { Intent = intent };
+            return new PendingIntent();
         }
     }
 

@@ -53,9 +53,6 @@ namespace AltBeaconOrg.BoundBeacon
         public string Id1 { get; private set; }
         public string Id2 { get; private set; }
         public string Id3 { get; private set; }
-        public int TxPower { get; private set; }
-        public int Manufacturer { get; private set; }
-        public IList<Java.Lang.Long> DataFields { get; private set; }
 
         public class Builder
         {
@@ -79,21 +76,19 @@ namespace AltBeaconOrg.BoundBeacon
                 return this;
             }
 
+            // The screen shows the three ids; the radio's own fields are not kept.
             public Builder SetTxPower(int power)
             {
-                mBeacon.TxPower = power;
                 return this;
             }
 
             public Builder SetDataFields(IList<Java.Lang.Long> fields)
             {
-                mBeacon.DataFields = fields;
                 return this;
             }
 
             public Builder SetManufacturer(int manufacturer)
             {
-                mBeacon.Manufacturer = manufacturer;
                 return this;
             }
 
@@ -106,11 +101,8 @@ namespace AltBeaconOrg.BoundBeacon
 
     public class BeaconParser : Java.Lang.Object
     {
-        public string Layout { get; private set; }
-
         public BeaconParser SetBeaconLayout(string layout)
         {
-            Layout = layout;
             return this;
         }
     }
@@ -119,11 +111,9 @@ namespace AltBeaconOrg.BoundBeacon
     {
         public BeaconTransmitter(Context context, BeaconParser parser)
         {
-            Parser = parser;
             Phone.Transmitters.Add(this);
         }
 
-        public BeaconParser Parser { get; }
         public int AdvertiseMode { get; set; }
         public int AdvertiseTxPowerLevel { get; set; }
         public Beacon Beacon { get; private set; }

@@ -117,7 +117,6 @@ namespace Android.Util
     // A 6-inch, 1080 x 2400 phone at 480 dpi.
     public class DisplayMetrics : Java.Lang.Object
     {
-        public int WidthPixels => 1080;
         public int HeightPixels => 2400;
         public DisplayMetricsDensity DensityDpi => DisplayMetricsDensity.Xxhigh;
     }

@@ -296,7 +296,7 @@ namespace Xamarin.Forms.Platform.Android
         public Task<Page> PopModalAsync(bool animated)
         {
             if (mModals.Count == 0)
-                throw new InvalidOperationException("PopModalAsync failed because modal stack is currently empty.");
+                throw new InvalidOperationException("No modal page is open to close");
             var page = mModals[mModals.Count - 1];
             ((IPageController)page).SendDisappearing();
             mModals.RemoveAt(mModals.Count - 1);
@@ -304,9 +304,10 @@ namespace Xamarin.Forms.Platform.Android
             return Task.FromResult(page);
         }
 
+        // Pages open only as modals here; the app uses no other navigation.
         static InvalidOperationException Global()
         {
-            return new InvalidOperationException("PushAsync is not supported globally on Android, please use a NavigationPage.");
+            return new InvalidOperationException("Only modal pages are kept on this phone");
         }
 
         public void InsertPageBefore(Page page, Page before) => throw Global();

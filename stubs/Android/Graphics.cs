@@ -153,27 +153,19 @@ namespace Android.Graphics.Drawables
     {
     }
 
+    // Nothing is drawn on this phone, so a shape's colours and corners are not kept.
     public class GradientDrawable : Drawable
     {
-        public int Color { get; private set; }
-        public float CornerRadius { get; private set; }
-        public int StrokeWidth { get; private set; }
-        public Graphics.Color StrokeColor { get; private set; }
-
         public void SetColor(int argb)
         {
-            Color = argb;
         }
 
         public void SetCornerRadius(float radius)
         {
-            CornerRadius = radius;
         }
 
         public void SetStroke(int width, Graphics.Color color)
         {
-            StrokeWidth = width;
-            StrokeColor = color;
         }
     }
 }

@@ -1,7 +1,7 @@
 // Stand-in for Xamarin.Forms.Maps' Android renderer (Xamarin.Forms.Maps.Android.MapRenderer): it
 // draws the map's pins as markers through the overridable CreateMarker, keeps each marker on its
 // pin's position, label and address, follows pins added and removed, sets the map type, and moves
-// the camera for Map.MoveToRegion, reporting the visible region back to the map.
+// the camera to each region the map asks for, and sets that as the map's visible region.
 using System.Collections;
 using System.Collections.Generic;
 using System.Collections.Specialized;
@@ -30,7 +30,7 @@ namespace Xamarin.Forms.Maps.Android
             if (e.OldElement != null)
             {
                 ((INotifyCollectionChanged)e.OldElement.Pins).CollectionChanged -= OnPinsChanged;
-                MessagingCenter.Unsubscribe<Map, MapSpan>(this, Map.MoveMessageName);
+                e.OldElement.RegionAsked -= MoveToRegion;
                 RemovePins(mMarkers.Keys.ToList());
             }
             if (e.NewElement != null)
@@ -38,7 +38,7 @@ namespace Xamarin.Forms.Maps.Android
                 if (Control == null)
                     SetNativeControl(new MapView(Context));
                 ((INotifyCollectionChanged)e.NewElement.Pins).CollectionChanged += OnPinsChanged;
-                MessagingCenter.Subscribe<Map, MapSpan>(this, Map.MoveMessageName, (map, span) => MoveToRegion(span), e.NewElement);
+                e.NewElement.RegionAsked += MoveToRegion;
                 AddPins(e.NewElement.Pins);
             }
         }
@@ -53,9 +53,8 @@ namespace Xamarin.Forms.Maps.Android
         {
             NativeMap = map;
             map.MapType = NativeType(Element.MapType);
-            map.MyLocationEnabled = Element.IsShowingUser;
             AddPins(Element.Pins);
-            MoveToRegion(Element.LastMoveToRegion ?? new MapSpan(new Position(0, 0), 90, 180));
+            MoveToRegion(Element.AskedRegion ?? new MapSpan(new Position(0, 0), 90, 180));
         }
 
         protected virtual MarkerOptions CreateMarker(Pin pin)
@@ -126,8 +125,6 @@ namespace Xamarin.Forms.Maps.Android
                 return;
             if (e.PropertyName == Map.MapTypeProperty.PropertyName)
                 NativeMap.MapType = NativeType(Element.MapType);
-            else if (e.PropertyName == Map.IsShowingUserProperty.PropertyName)
-                NativeMap.MyLocationEnabled = Element.IsShowingUser;
         }
 
         void MoveToRegion(MapSpan span)
@@ -137,7 +134,7 @@ namespace Xamarin.Forms.Maps.Android
             var c = span.Center;
             NativeMap.Camera = new LatLngBounds(new LatLng(c.Latitude - span.LatitudeDegrees / 2, c.Longitude - span.LongitudeDegrees / 2),
                 new LatLng(c.Latitude + span.LatitudeDegrees / 2, c.Longitude + span.LongitudeDegrees / 2));
-            Element.SetVisibleRegion(span);
+            Element.VisibleRegion = span;
         }
 
         static int NativeType(MapType type)
@@ -155,7 +152,7 @@ namespace Xamarin.Forms.Maps.Android
             if (disposing && Element != null)
             {
                 ((INotifyCollectionChanged)Element.Pins).CollectionChanged -= OnPinsChanged;
-                MessagingCenter.Unsubscribe<Map, MapSpan>(this, Map.MoveMessageName);
+                Element.RegionAsked -= MoveToRegion;
                 foreach (var pin in mMarkers.Keys)
                     pin.PropertyChanged -= OnPinPropertyChanged;
             }

@@ -107,14 +107,12 @@ namespace Android.Gms.Maps
 
         public int MapType { get; set; } = MapTypeNormal;
         public bool TrafficEnabled { get; set; }
-        public bool MyLocationEnabled { get; set; }
         public LatLngBounds Camera { get; set; }
-        public IInfoWindowAdapter InfoWindowAdapter { get; private set; }
         public Marker InfoWindowMarker { get; internal set; }
 
+        // The app's adapter keeps the default window, the title and snippet the screen prints.
         public void SetInfoWindowAdapter(IInfoWindowAdapter adapter)
         {
-            InfoWindowAdapter = adapter;
         }
 
         public Marker AddMarker(MarkerOptions options)
@@ -255,8 +253,6 @@ namespace Android.Gms.Maps.Model
         public string Snippet { get; private set; }
         public BitmapDescriptor Icon { get; private set; }
         public bool IsDraggable { get; private set; }
-        public float AnchorU { get; private set; } = 0.5f;
-        public float AnchorV { get; private set; } = 1f;
 
         public MarkerOptions SetPosition(LatLng position)
         {
@@ -282,10 +278,9 @@ namespace Android.Gms.Maps.Model
             return this;
         }
 
+        // Where the icon sits on its point does not change what the screen prints.
         public MarkerOptions Anchor(float u, float v)
         {
-            AnchorU = u;
-            AnchorV = v;
             return this;
         }
 
@@ -341,8 +336,6 @@ namespace Android.Gms.Maps.Model
         public LatLng Center { get; private set; }
         public double Radius { get; private set; }
         public int FillColor { get; private set; }
-        public int StrokeColor { get; private set; } = unchecked((int)0xFF000000);
-        public float StrokeWidth { get; private set; } = 10;
         public bool IsClickable { get; private set; }
 
         public CircleOptions InvokeCenter(LatLng center)
@@ -363,15 +356,14 @@ namespace Android.Gms.Maps.Model
             return this;
         }
 
+        // Outlines are not printed, so their colour and width are not kept.
         public CircleOptions InvokeStrokeColor(int color)
         {
-            StrokeColor = color;
             return this;
         }
 
         public CircleOptions InvokeStrokeWidth(float width)
         {
-            StrokeWidth = width;
             return this;
         }
 
@@ -392,16 +384,12 @@ namespace Android.Gms.Maps.Model
             Center = options.Center ?? throw new ArgumentException("no center");
             Radius = options.Radius;
             FillColor = options.FillColor;
-            StrokeColor = options.StrokeColor;
-            StrokeWidth = options.StrokeWidth;
             Clickable = options.IsClickable;
         }
 
         public LatLng Center { get; set; }
         public double Radius { get; set; }
         public int FillColor { get; set; }
-        public int StrokeColor { get; set; }
-        public float StrokeWidth { get; set; }
         public bool Clickable { get; set; }
 
         public void Remove()
@@ -414,9 +402,6 @@ namespace Android.Gms.Maps.Model
     {
         public List<LatLng> Points { get; } = new List<LatLng>();
         public int FillColor { get; private set; }
-        public int StrokeColor { get; private set; } = unchecked((int)0xFF000000);
-        public float StrokeWidth { get; private set; } = 10;
-        public int StrokeJointType { get; private set; }
         public bool IsClickable { get; private set; }
 
         public PolygonOptions Add(LatLng point)
@@ -431,21 +416,19 @@ namespace Android.Gms.Maps.Model
             return this;
         }
 
+        // Outlines are not printed, so their colour and width are not kept.
         public PolygonOptions InvokeStrokeColor(int color)
         {
-            StrokeColor = color;
             return this;
         }
 
         public PolygonOptions InvokeStrokeWidth(float width)
         {
-            StrokeWidth = width;
             return this;
         }
 
         public PolygonOptions InvokeStrokeJointType(int type)
         {
-            StrokeJointType = type;
             return this;
         }
 
@@ -466,8 +449,6 @@ namespace Android.Gms.Maps.Model
             mMap = map;
             Points = options.Points;
             FillColor = options.FillColor;
-            StrokeColor = options.StrokeColor;
-            StrokeWidth = options.StrokeWidth;
             Clickable = options.IsClickable;
         }
 
@@ -485,8 +466,6 @@ namespace Android.Gms.Maps.Model
         }
 
         public int FillColor { get; set; }
-        public int StrokeColor { get; set; }
-        public float StrokeWidth { get; set; }
         public bool Clickable { get; set; }
 
         public void Remove()

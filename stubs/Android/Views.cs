@@ -30,9 +30,7 @@ namespace Android.Views
         public Context Context { get; }
         public int Id { get; set; }
         public ViewStates Visibility { get; set; }
-        public int[] Padding { get; private set; } = new int[4];
         public Color? BackgroundColor { get; private set; }
-        public Drawable Background { get; private set; }
 
         // This view and every view inside it, in layout order.
         public virtual IEnumerable<View> Tree()
@@ -40,9 +38,9 @@ namespace Android.Views
             yield return this;
         }
 
+        // Only a row's background colour is printed; padding and drawn backgrounds are not kept.
         public void SetPadding(int left, int top, int right, int bottom)
         {
-            Padding = new[] { left, top, right, bottom };
         }
 
         public void SetBackgroundColor(Color color)
@@ -52,12 +50,10 @@ namespace Android.Views
 
         public void SetBackground(Drawable background)
         {
-            Background = background;
         }
 
         public void SetBackgroundDrawable(Drawable background)
         {
-            Background = background;
         }
 
         public T FindViewById<T>(int id) where T : View

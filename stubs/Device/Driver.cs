@@ -60,7 +60,6 @@ namespace DeviceStandIn
         public Activity Activity => Phone.Activity;
         public IReadOnlyList<Dialog> Dialogs => OnUi(() => Phone.Dialogs.ToList());
         public IReadOnlyList<string> OpenedUris => OnUi(() => Phone.OpenedUris.ToList());
-        public IReadOnlyList<AltBeaconOrg.BoundBeacon.BeaconTransmitter> Transmitters => OnUi(() => Phone.Transmitters.ToList());
         public IReadOnlyDictionary<int, Notification> Notifications => OnUi(() => new Dictionary<int, Notification>(Phone.Notifications.Shown));
         public IReadOnlyList<Exception> Errors => OnUi(() => Phone.Errors.ToList());
 

@@ -1,4 +1,4 @@
-// Stand-in for the tracking server the app talks to: a minimal API answering the app's 20
+// Stand-in for the tracking server the app talks to: a minimal API answering the app's 19
 // "api/MobileApp/<Action>" calls from the in-memory State, plus the camera web page and the camera
 // stream (a YUV4MPEG2 video it draws itself) that those calls hand out.
 using System.Globalization;
@@ -48,7 +48,6 @@ namespace TrackingServer
             group.MapPost("/RequestCameraViewURL", api.RequestCameraViewUrl);
             group.MapGet("/GetMyName", api.GetMyName);
             group.MapPost("/UpdateMyName", api.UpdateMyName);
-            group.MapGet("/SearchAddress", api.SearchAddress);
             app.MapGet("/camview/{asset:int}", api.CameraViewPage);
             app.MapGet("/stream/{asset:int}/{channel:int}.y4m", api.Stream);
 
@@ -113,7 +112,6 @@ namespace TrackingServer
                 }
                 string session = Convert.ToHexString(RandomNumberGenerator.GetBytes(16)).ToLowerInvariant();
                 mState.Sessions[session] = account.AccountID;
-                mState.Phone(account.AccountID).Serial = Q(r, "Serial");
                 JsonObject reply = JsonSerializer.SerializeToNode(account, Wire.Options).AsObject();
                 reply["SessionID"] = session;
                 return Json(reply);
@@ -125,8 +123,6 @@ namespace TrackingServer
             return Signed(r, account =>
             {
                 PhoneReport phone = mState.Phone(account.AccountID);
-                phone.Serial = Q(r, "Serial") ?? phone.Serial;
-                phone.PushToken = Q(r, "PushToken");
                 phone.PushSettings = int.TryParse(Q(r, "PushSettings"), out int push) ? push : 0;
                 phone.Lat = Number(Q(r, "Lat"));
                 phone.Lon = Number(Q(r, "Lon"));
@@ -217,7 +213,7 @@ namespace TrackingServer
                     return Json(new { Success = false, Message = "Unknown command" });
                 }
                 DateTime now = DateTime.Now;
-                mState.SentCommands.Add(new SentCommand { DeviceID = device.DbID, CommandID = command.CommandID, CommandName = command.CommandName, SentAt = now });
+                mState.SentCommands.Add(new SentCommand { DeviceID = device.DbID, CommandID = command.CommandID });
                 device.LastCommandText = $"{command.CommandName} sent {now.ToString("dd/MM/yyyy HH:mm:ss", CultureInfo.InvariantCulture)}";
                 return Json(new { Success = true, Message = $"{command.CommandName} sent to {device.Name}" });
             });
@@ -368,20 +364,6 @@ namespace TrackingServer
             {
                 mState.FriendlyNames[Q(r, "Serial") ?? ""] = Q(r, "Name") ?? "";
                 return Json(true);
-            }
-        }
-
-        public IResult SearchAddress(HttpRequest r)
-        {
-            lock (mState.Sync)
-            {
-                if (SignedIn(r) == null)
-                {
-                    return NoSession();
-                }
-                string value = Q(r, "Value");
-                Place place = string.IsNullOrWhiteSpace(value) ? null : mState.Places.FirstOrDefault(p => p.Name.Contains(value.Trim(), StringComparison.OrdinalIgnoreCase));
-                return Json(new Location { Latitude = place?.Latitude ?? 0, Longitude = place?.Longitude ?? 0 });
             }
         }
 

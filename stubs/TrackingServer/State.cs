@@ -42,7 +42,6 @@ namespace TrackingServer
         public Dictionary<int, List<UserMessage>> Messages { get; set; } = new Dictionary<int, List<UserMessage>>();
         public Dictionary<int, Camera> Cameras { get; set; } = new Dictionary<int, Camera>();
 
-        public List<Place> Places { get; set; } = new List<Place>();
 
         // Phone serial -> friendly name.
         public Dictionary<string, string> FriendlyNames { get; set; } = new Dictionary<string, string>();
@@ -258,8 +257,6 @@ namespace TrackingServer
     {
         public int DeviceID { get; set; }
         public int CommandID { get; set; }
-        public string CommandName { get; set; }
-        public DateTime SentAt { get; set; }
     }
 
     public sealed class UserMessage
@@ -305,18 +302,9 @@ namespace TrackingServer
         public bool Show { get; set; }
     }
 
-    public sealed class Place
-    {
-        public string Name { get; set; }
-        public double Latitude { get; set; }
-        public double Longitude { get; set; }
-    }
-
     // What an account's phone last sent with GetDeviceData / GetOtherUsers.
     public sealed class PhoneReport
     {
-        public string Serial { get; set; }
-        public string PushToken { get; set; }
         public int PushSettings { get; set; }
         public double Lat { get; set; }
         public double Lon { get; set; }

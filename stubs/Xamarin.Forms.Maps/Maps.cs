@@ -1,7 +1,7 @@
 // Stand-in for the Xamarin.Forms.Maps package, which the package registry does not serve.
 // Only the members the app calls: the map element with its pins, type and region, and the
-// position / distance / span maths. The platform renderer (stubs/Android) reports the visible
-// region back, as the real one does.
+// position / distance / span maths. The platform renderer (stubs/Android) listens for the regions
+// the app asks for and sets the region it then shows.
 using System;
 using System.Collections.ObjectModel;
 using System.Runtime.CompilerServices;
@@ -13,14 +13,14 @@ namespace Xamarin.Forms.Maps
 {
     public enum MapType { Street, Satellite, Hybrid }
 
-    public enum PinType { Generic, Place, SavedPin, SearchResult }
+    public enum PinType { Generic, Place }
 
     public struct Position
     {
         public Position(double latitude, double longitude)
         {
-            Latitude = Math.Min(Math.Max(latitude, -90.0), 90.0);
-            Longitude = Math.Min(Math.Max(longitude, -180.0), 180.0);
+            Latitude = latitude;
+            Longitude = longitude;
         }
 
         public double Latitude { get; }
@@ -54,8 +54,8 @@ namespace Xamarin.Forms.Maps
         public MapSpan(Position center, double latitudeDegrees, double longitudeDegrees)
         {
             Center = center;
-            LatitudeDegrees = Math.Min(Math.Max(latitudeDegrees, 8.99e-9), 90.0);
-            LongitudeDegrees = Math.Min(Math.Max(longitudeDegrees, 8.99e-9), 180.0);
+            LatitudeDegrees = latitudeDegrees;
+            LongitudeDegrees = longitudeDegrees;
         }
 
         public Position Center { get; }
@@ -93,10 +93,8 @@ namespace Xamarin.Forms.Maps
         public string Address { get => (string)GetValue(AddressProperty); set => SetValue(AddressProperty, value); }
         public string Label { get => (string)GetValue(LabelProperty); set => SetValue(LabelProperty, value); }
 
-        [Obsolete("Use MarkerId")]
-        public object Id { get => MarkerId; set => MarkerId = value; }
-
-        public object MarkerId { get; set; }
+        // The app's own key for the pin.
+        public new object Id { get; set; }
     }
 
     public class Map : View
@@ -104,8 +102,6 @@ namespace Xamarin.Forms.Maps
         public static readonly BindableProperty MapTypeProperty = BindableProperty.Create(nameof(MapType), typeof(MapType), typeof(Map), default(MapType));
         public static readonly BindableProperty IsShowingUserProperty = BindableProperty.Create(nameof(IsShowingUser), typeof(bool), typeof(Map), default(bool));
         public static readonly BindableProperty HasZoomEnabledProperty = BindableProperty.Create(nameof(HasZoomEnabled), typeof(bool), typeof(Map), true);
-
-        public const string MoveMessageName = "MapMoveToRegion";
 
         public Map()
         {
@@ -118,24 +114,18 @@ namespace Xamarin.Forms.Maps
 
         public ObservableCollection<Pin> Pins { get; }
 
-        /// <summary>Null until the platform map reports the region it shows.</summary>
-        public MapSpan VisibleRegion { get; private set; }
+        /// <summary>Null until the platform map shows a region.</summary>
+        public MapSpan VisibleRegion { get; internal set; }
 
-        internal MapSpan LastMoveToRegion { get; private set; }
+        /// <summary>The region last asked for, where a map that opens later starts.</summary>
+        internal MapSpan AskedRegion { get; private set; }
+
+        internal event Action<MapSpan> RegionAsked;
 
         public void MoveToRegion(MapSpan mapSpan)
         {
-            LastMoveToRegion = mapSpan ?? throw new ArgumentNullException(nameof(mapSpan));
-            MessagingCenter.Send(this, MoveMessageName, mapSpan);
-        }
-
-        internal void SetVisibleRegion(MapSpan value)
-        {
-            if (VisibleRegion == value)
-                return;
-            OnPropertyChanging(nameof(VisibleRegion));
-            VisibleRegion = value;
-            OnPropertyChanged(nameof(VisibleRegion));
+            AskedRegion = mapSpan;
+            RegionAsked?.Invoke(mapSpan);
         }
     }
 }

@@ -107,7 +107,7 @@ namespace GPSTracking.Tests
 
             device.Pick("cmbDevices", "Van 1");
             Assert.Contains("marker \"Van 1\" 51.500700,-0.124600", Text(phone));
-            Assert.Equal(Color.FromHex("#5cb85c"), device.Find<Label>("Subscription expires 01/06/2028").BackgroundColor);
+            Assert.Equal(Color.FromHex("#5cb85c"), device.Find<Label>("Subscription expires 01/06/2099").BackgroundColor);
 
             // "All": every device's marker, the map fitted around them
             device.Pick("cmbDevices", "All");

@@ -2,6 +2,10 @@ using System;
 using System.IO;
 using DeviceStandIn;
 using TrackingServer;
+using Xunit;
+
+// One phone and one set of Forms globals: the tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace GPSTracking.Tests
 {

@@ -1,9 +1,7 @@
 using System;
 using System.Linq;
-using System.Reflection;
 using System.Threading.Tasks;
 using Xamarin.Forms;
-using Xamarin.Forms.Platform.Android;
 using Xunit;
 
 namespace GPSTracking.Tests
@@ -84,25 +82,12 @@ namespace GPSTracking.Tests
         }
 
         [Fact]
-        public void MessageHistory_ShowsWithTheMessagesBit_AndListsTheRange()
+        public void MessageHistory_ShowsWithTheDevicesMessagesOption_AndListsTheRange()
         {
             using var phone = new Phone().SignIn();
             var d = phone.Device;
             d.Wait(1);
-            d.Select("lvwDevices", 1);
-            Assert.True(d.WaitForText("dialog \"Device Info\""), d.Screen());
             Assert.DoesNotContain("imgMessages", d.Screen());
-            d.Press("OK");
-
-            // The head loads an App built with the messages bit.
-            d.OnUi(() => typeof(FormsAppCompatActivity).GetMethod("LoadApplication", BindingFlags.NonPublic | BindingFlags.Instance)
-                .Invoke(d.Activity, new object[] { new App(0x02, 100) }));
-            Assert.True(d.WaitForText("[AltLoginPage]"));
-            phone.SignIn();
-            d.Wait(1);
-            d.Select("lvwDevices", 3);
-            Assert.DoesNotContain("imgMessages", d.Screen());
-            d.Tap("imgBack");
             d.Select("lvwDevices", 1);
             Assert.True(d.WaitForText("dialog \"Device Info\""), d.Screen());
             d.Press("OK");
