@@ -23,7 +23,8 @@ namespace GPSTracking.Tests
         {
             Server = TrackingServer.Server.StartAsync("http://127.0.0.1:0").GetAwaiter().GetResult();
             Device = Driver.Launch(DataDir);
-            Device.WaitForText("[AltLoginPage]");
+            // The serial number shows once the sign-in page has read its cache.
+            Device.WaitForText("Device Serial No: ");
         }
 
         /// <summary>Closes the app and starts it again on the same phone.</summary>
@@ -31,7 +32,8 @@ namespace GPSTracking.Tests
         {
             Device.Dispose();
             Device = Driver.Launch(DataDir);
-            Device.WaitForText("[AltLoginPage]");
+            // The serial number shows once the sign-in page has read its cache.
+            Device.WaitForText("Device Serial No: ");
         }
 
         /// <summary>Points the app at the server through its own hidden page.</summary>
@@ -53,7 +55,8 @@ namespace GPSTracking.Tests
             Device.Type("txtUsername", user);
             Device.Type("txtPassword", password);
             Device.Tap("loginbtn");
-            if (!Device.WaitForText("textName", 15))
+            // The settings icon is drawn once the map page has read its cache.
+            if (!Device.WaitForText("textName", 15) || !Device.WaitForText("imgSettings Image \"account\""))
                 throw new Exception("No device list after sign-in:\n" + Device.Screen());
             return this;
         }

@@ -143,6 +143,7 @@ namespace GPSTracking.Tests
             d.Wait(1);
             d.Tap("imgSettings");
             d.Tap("btnPush");
+            d.Wait(1);
             d.Toggle("chkMotion");
             d.Toggle("chkFence");
             d.Tap("btnSave");
@@ -162,6 +163,7 @@ namespace GPSTracking.Tests
             using var phone = new Phone().PointAtServer();
             var d = phone.Device;
             d.Tap("imgLogo", 8);
+            d.Wait(1);
             d.Toggle("chkAppSettings");
             d.Tap("Cancel");
             phone.SignIn();
@@ -170,14 +172,16 @@ namespace GPSTracking.Tests
 
             d.Wait(1);
             d.Tap("imgSettings");
+            Assert.True(d.WaitForText("btnBle CMBlue"), d.Screen());
             d.Tap("btnBle");
+            Assert.True(d.WaitForText("*4 10 seconds"), d.Screen());
             d.Pick("cmbMode", "Balanced");
             d.Pick("cmbPower", "Low");
             d.Pick("cmbTimeout", "7.5 seconds");
             Assert.Contains("mode 1 power 1", d.Screen());
             d.Tap("imgBack");
             d.Toggle("chkBle");
-            Assert.Contains("ble advertising: off", d.Screen());
+            Assert.True(d.WaitForText("ble advertising: off"), d.Screen());
             Assert.False(d.Notifications.ContainsKey(42));
             d.Toggle("chkBle");
             Assert.True(d.WaitForText("mode 1 power 1"), d.Screen());
