@@ -22,15 +22,18 @@ namespace GPSTracking.Tests
         public Phone()
         {
             Server = TrackingServer.Server.StartAsync("http://127.0.0.1:0").GetAwaiter().GetResult();
-            Device = Driver.Launch(DataDir);
-            // The serial number shows once the sign-in page has read its cache.
-            Device.WaitForText("Device Serial No: ");
+            Launch();
         }
 
         /// <summary>Closes the app and starts it again on the same phone.</summary>
         public void Restart()
         {
             Device.Dispose();
+            Launch();
+        }
+
+        void Launch()
+        {
             Device = Driver.Launch(DataDir);
             // The serial number shows once the sign-in page has read its cache.
             Device.WaitForText("Device Serial No: ");
