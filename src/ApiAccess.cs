@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Globalization;
 using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Headers;
@@ -171,6 +172,7 @@ namespace GPSTracking
             }
             catch (Exception e)
             {
+                ErrorHandler($"{e.Message} occurred while attempting to get the camera view");
             }
             return lResult;
         }
@@ -240,7 +242,7 @@ namespace GPSTracking
 
                 mLogin = null;
 
-                HttpResponseMessage lResponse = await Client.GetAsync($"{mApiUrl}api/MobileApp/Login?AccountName={QueryValue(Username)}&AccountPassword={QueryValue(Password)}&Serial={QueryValue(SerialNo)}");
+                HttpResponseMessage lResponse = await Client.PostAsync($"{mApiUrl}api/MobileApp/Login?Serial={QueryValue(SerialNo)}", new FormUrlEncodedContent(new Dictionary<string, string> { { "AccountName", Username }, { "AccountPassword", Password } }));
                 if (lResponse != null && lResponse.IsSuccessStatusCode)
                 {
                     string lResultString = await lResponse.Content.ReadAsStringAsync();
@@ -290,6 +292,7 @@ namespace GPSTracking
             catch (Exception e)
             {
                 lResult = LoginResult.Network;
+                ErrorHandler($"{e.Message} occurred while attempting to log in");
             }
             return lResult;
         }
@@ -401,7 +404,7 @@ namespace GPSTracking
 					lLat = lLoc.Latitude;
 					lLong = lLoc.Longitude;
 				}
-				HttpResponseMessage lResponse = await Client.GetAsync($"{mApiUrl}api/MobileApp/GetOtherUsers?AccountID={mLogin.AccountID}&SessionID={mLogin.SessionID}&Serial={SerialNo}&Lat={lLat.ToString()}&Lon={lLong.ToString()}");
+				HttpResponseMessage lResponse = await Client.GetAsync($"{mApiUrl}api/MobileApp/GetOtherUsers?AccountID={mLogin.AccountID}&SessionID={mLogin.SessionID}&Serial={SerialNo}&Lat={lLat.ToString(CultureInfo.InvariantCulture)}&Lon={lLong.ToString(CultureInfo.InvariantCulture)}");
                 if (lResponse != null && lResponse.IsSuccessStatusCode)
                 {
                     string lResultString = await lResponse.Content.ReadAsStringAsync();
@@ -484,9 +487,9 @@ namespace GPSTracking
             {
                 ClearError();
 
-                StringContent lData = new StringContent("");
+                FormUrlEncodedContent lData = new FormUrlEncodedContent(new Dictionary<string, string> { { "CommandPassword", Device.CommandPassword?.ToString() } });
 
-                HttpResponseMessage lResponse = await Client.PostAsync($"{mApiUrl}api/MobileApp/SendCommand?AccountID={mLogin.AccountID}&SessionID={mLogin.SessionID}&DBID={Device.dbID}&CommandPassword={QueryValue(Device.CommandPassword?.ToString())}&CommandID={Command.ToString()}", lData);
+                HttpResponseMessage lResponse = await Client.PostAsync($"{mApiUrl}api/MobileApp/SendCommand?AccountID={mLogin.AccountID}&SessionID={mLogin.SessionID}&DBID={Device.dbID}&CommandID={Command.ToString()}", lData);
                 if (lResponse != null && lResponse.IsSuccessStatusCode)
                 {
                     string lResultString = await lResponse.Content.ReadAsStringAsync();
@@ -565,9 +568,9 @@ namespace GPSTracking
                     New = "";
                 }
 
-                StringContent lData = new StringContent("");
+                FormUrlEncodedContent lData = new FormUrlEncodedContent(new Dictionary<string, string> { { "OldPassword", Old }, { "NewPassword", New } });
 
-                HttpResponseMessage lResponse = await Client.PostAsync($"{mApiUrl}api/MobileApp/ChangePassword?AccountID={mLogin.AccountID}&SessionID={mLogin.SessionID}&OldPassword={QueryValue(Old)}&NewPassword={QueryValue(New)}", lData);
+                HttpResponseMessage lResponse = await Client.PostAsync($"{mApiUrl}api/MobileApp/ChangePassword?AccountID={mLogin.AccountID}&SessionID={mLogin.SessionID}", lData);
                 if (lResponse != null && lResponse.IsSuccessStatusCode)
                 {
                     string lResultString = await lResponse.Content.ReadAsStringAsync();
@@ -612,7 +615,7 @@ namespace GPSTracking
                 }
                 else
                 {
-                    lResponse = await Client.GetAsync($"{mApiUrl}api/MobileApp/GetRouteV2?SessionID={mLogin.SessionID}&AccountID={mLogin.AccountID.ToString()}&Start={Start.Latitude.ToString()},{Start.Longitude.ToString()}&Finish={End.Latitude.ToString()},{End.Longitude.ToString()}");
+                    lResponse = await Client.GetAsync($"{mApiUrl}api/MobileApp/GetRouteV2?SessionID={mLogin.SessionID}&AccountID={mLogin.AccountID.ToString()}&Start={Start.Latitude.ToString(CultureInfo.InvariantCulture)},{Start.Longitude.ToString(CultureInfo.InvariantCulture)}&Finish={End.Latitude.ToString(CultureInfo.InvariantCulture)},{End.Longitude.ToString(CultureInfo.InvariantCulture)}");
                 }
                 
                 if (lResponse != null && lResponse.IsSuccessStatusCode)
@@ -908,7 +911,7 @@ namespace GPSTracking
                         lLat = lLoc.Latitude;
                         lLong = lLoc.Longitude;
                     }
-                    lResponse = await Client.GetAsync($"{mApiUrl}api/MobileApp/GetDeviceData?SessionID={mLogin.SessionID}&AccountID={mLogin.AccountID.ToString()}&Username={QueryValue(mLogin.Username)}&Password={QueryValue(mLogin.Password)}&PullAll=False&PushToken={QueryValue(mOneSignalID)}&PushSettings={PushSettings.ToString()}&Serial={QueryValue(SerialNo)}&Lat={lLat.ToString()}&Lon={lLong.ToString()}&GetCommands=false");
+                    lResponse = await Client.PostAsync($"{mApiUrl}api/MobileApp/GetDeviceData?SessionID={mLogin.SessionID}&AccountID={mLogin.AccountID.ToString()}&PullAll=False&PushToken={QueryValue(mOneSignalID)}&PushSettings={PushSettings.ToString()}&Serial={QueryValue(SerialNo)}&Lat={lLat.ToString(CultureInfo.InvariantCulture)}&Lon={lLong.ToString(CultureInfo.InvariantCulture)}&GetCommands=false", new FormUrlEncodedContent(new Dictionary<string, string> { { "Username", mLogin.Username }, { "Password", mLogin.Password } }));
                 }
                     
                 if (lResponse != null && lResponse.IsSuccessStatusCode && mLogin != null)
@@ -989,7 +992,7 @@ namespace GPSTracking
             {
                 if (mLogin != null)
                 {
-                    lResponse = await Client.GetAsync($"{mApiUrl}api/MobileApp/GetFences?SessionID={mLogin.SessionID}&AccountID={mLogin.AccountID.ToString()}&Username={QueryValue(mLogin.Username)}&Password={QueryValue(mLogin.Password)}");
+                    lResponse = await Client.PostAsync($"{mApiUrl}api/MobileApp/GetFences?SessionID={mLogin.SessionID}&AccountID={mLogin.AccountID.ToString()}", new FormUrlEncodedContent(new Dictionary<string, string> { { "Username", mLogin.Username }, { "Password", mLogin.Password } }));
                 }
                 if (lResponse != null && lResponse.IsSuccessStatusCode && mLogin != null)
                 {
@@ -1051,6 +1054,7 @@ namespace GPSTracking
             }
             catch (Exception e)
             {
+                ErrorHandler($"{e.Message} occurred while attempting to update the fence");
             }
             return lResult;
         }
@@ -1120,6 +1124,7 @@ namespace GPSTracking
             }
             catch (Exception e)
             {
+                ErrorHandler($"{e.Message} occurred while attempting to search for the address");
             }
             return lResult;
         }
@@ -1129,9 +1134,12 @@ namespace GPSTracking
             return Value == null ? "" : Uri.EscapeDataString(Value);
         }
 
+        // one handler for every call, so its connections are reused instead of opened per call
+        private static readonly HttpClientHandler sHandler = new HttpClientHandler();
+
         private HttpClient PrepareRequest()
         {
-            HttpClient lResult = new HttpClient();
+            HttpClient lResult = new HttpClient(sHandler, false);
             lResult.BaseAddress = mApiUrl;
             lResult.Timeout = mTimeout;
 

@@ -29,10 +29,10 @@ namespace TrackingServer
 
             Api api = new Api(state, app.Lifetime.ApplicationStopping);
             RouteGroupBuilder group = app.MapGroup("/api/MobileApp");
-            group.MapGet("/Login", api.Login);
-            group.MapGet("/GetDeviceData", api.GetDeviceData);
+            group.MapPost("/Login", api.Login);
+            group.MapPost("/GetDeviceData", api.GetDeviceData);
             group.MapGet("/GetOtherUsers", api.GetOtherUsers);
-            group.MapGet("/GetFences", api.GetFences);
+            group.MapPost("/GetFences", api.GetFences);
             group.MapPost("/UpdateFence", api.UpdateFence);
             group.MapGet("/GetHistory", api.GetHistory);
             group.MapGet("/GetCommands", api.GetCommands);
@@ -126,6 +126,7 @@ namespace TrackingServer
                 phone.PushSettings = int.TryParse(Q(r, "PushSettings"), out int push) ? push : 0;
                 phone.Lat = Number(Q(r, "Lat"));
                 phone.Lon = Number(Q(r, "Lon"));
+                phone.Connections.Add(r.HttpContext.Connection.Id);
                 return Json(new { account.AccountID, SessionID = Q(r, "SessionID"), Devices = mState.DevicesOf(account.AccountID) });
             });
         }
@@ -491,9 +492,14 @@ namespace TrackingServer
             return device.IsCamera && mState.Cameras.TryGetValue(device.DbID, out Camera camera) ? camera : null;
         }
 
+        // A value from the query, else from the form body (where the app sends passwords).
         private static string Q(HttpRequest r, string key)
         {
-            return r.Query.TryGetValue(key, out var value) ? value.ToString() : null;
+            if (r.Query.TryGetValue(key, out var value) || (r.HasFormContentType && r.Form.TryGetValue(key, out value)))
+            {
+                return value.ToString();
+            }
+            return null;
         }
 
         private static double Number(string text)

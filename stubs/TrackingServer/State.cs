@@ -308,5 +308,7 @@ namespace TrackingServer
         public int PushSettings { get; set; }
         public double Lat { get; set; }
         public double Lon { get; set; }
+        // The connections its polls came on.
+        public HashSet<string> Connections { get; } = new HashSet<string>();
     }
 }

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Text.Json;
@@ -66,6 +67,10 @@ namespace GPSTracking.Tests
             Assert.Equal(99, OnServer(phone, s => s.Phone(1).Lat));
             device.Resume();
             Assert.True(device.WaitFor(() => OnServer(phone, s => s.Phone(1).Lat) != 99, 8));
+
+            // The polls reuse their connections to the server instead of opening one each.
+            device.Wait(5);
+            Assert.InRange(OnServer(phone, s => s.Phone(1).Connections.Count), 1, 2);
 
             await phone.Server.DisposeAsync();
             Assert.True(device.WaitForText("lblBanner Label \"Failed to communicate", 8), Text(phone));
@@ -173,11 +178,20 @@ namespace GPSTracking.Tests
         {
             using var phone = SignedIn();
             var device = phone.Device;
-            device.Gps(51.5, -0.12);
-            Assert.True(device.WaitFor(() => OnServer(phone, s => s.Phone(1).Lat == 51.5 && s.Phone(1).Lon == -0.12), 8));
-            device.Select("lvwDevices", 3);
-            device.Tap("imgRoute");
-            Assert.True(device.WaitForText("imgRoute Image \"route on\""), Text(phone));
+            // A phone whose numbers have a decimal comma sends its coordinates all the same.
+            CultureInfo.DefaultThreadCurrentCulture = CultureInfo.GetCultureInfo("de-DE");
+            try
+            {
+                device.Gps(51.5, -0.12);
+                Assert.True(device.WaitFor(() => OnServer(phone, s => s.Phone(1).Lat == 51.5 && s.Phone(1).Lon == -0.12), 8));
+                device.Select("lvwDevices", 3);
+                device.Tap("imgRoute");
+                Assert.True(device.WaitForText("imgRoute Image \"route on\""), Text(phone));
+            }
+            finally
+            {
+                CultureInfo.DefaultThreadCurrentCulture = null;
+            }
             var line = device.OnUi(() => device.Maps.Single().Polylines.Single());
             Assert.Equal("51.500000,-0.120000", line.Points.First().ToString());
             Assert.Equal("51.500700,-0.124600", line.Points.Last().ToString());

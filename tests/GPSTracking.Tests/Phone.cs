@@ -1,5 +1,9 @@
 using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
+using System.Net.Http;
 using DeviceStandIn;
 using TrackingServer;
 using Xunit;
@@ -18,6 +22,22 @@ namespace GPSTracking.Tests
         public RunningServer Server { get; }
         public Driver Device { get; private set; }
         public string DataDir { get; } = Path.Combine(Path.GetTempPath(), "gpstracking-test-" + Guid.NewGuid().ToString("N"));
+
+        /// <summary>The address of each request the app has sent, from HttpClient's diagnostic events.</summary>
+        public static readonly ConcurrentQueue<Uri> Sent = new ConcurrentQueue<Uri>();
+
+        static Phone()
+        {
+            DiagnosticListener.AllListeners.Subscribe(new Observer<DiagnosticListener>(listener =>
+            {
+                if (listener.Name == "HttpHandlerDiagnosticListener")
+                    listener.Subscribe(new Observer<KeyValuePair<string, object>>(e =>
+                    {
+                        if (e.Key.EndsWith(".Start") && e.Value?.GetType().GetProperty("Request")?.GetValue(e.Value) is HttpRequestMessage request)
+                            Sent.Enqueue(request.RequestUri);
+                    }));
+            }));
+        }
 
         public Phone()
         {
@@ -69,6 +89,15 @@ namespace GPSTracking.Tests
             Device.Dispose();
             Server.DisposeAsync().AsTask().GetAwaiter().GetResult();
             try { Directory.Delete(DataDir, true); } catch (IOException) { }
+        }
+
+        private sealed class Observer<T> : IObserver<T>
+        {
+            private readonly Action<T> mNext;
+            public Observer(Action<T> next) { mNext = next; }
+            public void OnNext(T value) => mNext(value);
+            public void OnError(Exception error) { }
+            public void OnCompleted() { }
         }
     }
 }

@@ -58,6 +58,10 @@ namespace GPSTracking.Tests
             phone.Device.Type("txtPassword", "demo123");
             phone.Device.Tap("loginbtn");
             Assert.True(phone.Device.WaitForText("textName \"Van 1\"", 15), phone.Device.Screen());
+
+            // The sign-in and the polls keep the password out of their addresses.
+            Assert.Contains(Phone.Sent, u => u.AbsolutePath.EndsWith("/GetDeviceData"));
+            Assert.DoesNotContain(Phone.Sent, u => u.Query.Contains("demo123"));
         }
 
         [Fact]
