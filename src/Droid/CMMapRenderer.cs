@@ -337,9 +337,8 @@ namespace GPSTracking.Droid
 
         /// <summary>
         /// When IsEditing is true, records the fence and adds drag handles. When false, drops the
-        /// handles, clears every overlay on the native map, and redraws the fences from the model,
-        /// which picks up edited paths and radii. History lines, trip markers and accuracy circles
-        /// removed by the clear are not redrawn here.
+        /// handles and redraws the fences from the model, which picks up edited paths and radii.
+        /// Pins, lines and accuracy circles stay.
         /// </summary>
         private void MMap_EditingFence(Fence Fence, bool IsEditing)
         {
@@ -503,7 +502,6 @@ namespace GPSTracking.Droid
                         mVertices = null;
                     }
 
-                    NativeMap.Clear();
                     LoadFences(mMap.Fences);
                 }
             }
@@ -743,7 +741,7 @@ namespace GPSTracking.Droid
                                 mFence.Path[index].Latitude = e.Marker.Position.Latitude;
                                 mFence.Path[index].Longitude = e.Marker.Position.Longitude;
                             }
-                            else if (Double.TryParse(e.Marker.Title.Substring(5), out double index2))
+                            else if (Double.TryParse(e.Marker.Title.Substring(5), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double index2))
                             {
                                 // A midpoint "Point k.5" inserts after vertex k, at pos = k + 1.
                                 // With 4 points, "Point 1.5" inserts at 2. "Point 3.5" (the
@@ -829,7 +827,7 @@ namespace GPSTracking.Droid
 
         /// <summary>
         /// A null route removes the last drawn route and leaves the camera as it is. Otherwise the
-        /// route is drawn and mMap.Center and mMap.Radius are set to fit it.
+        /// route is drawn in place of the last one and mMap.Center and mMap.Radius are set to fit it.
         /// </summary>
         private void MMap_RouteUpdated(List<Location> Route)
         {
@@ -876,6 +874,8 @@ namespace GPSTracking.Droid
                 // 5 km from the centre give 6 km.
                 protoRadius = Math.Max(t1, Math.Max(t2, Math.Max(t3, t4))) * 1.2;
 
+                if (mRoute != null)
+                    mRoute.Remove();
                 mRoute = NativeMap.AddPolyline(mRouteOptions);
                 mMap.Radius = protoRadius;
                 mMap.Center = new Position(centerLat, centerLon);

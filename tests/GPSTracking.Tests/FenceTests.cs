@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using Xunit;
 
@@ -122,6 +123,12 @@ namespace GPSTracking.Tests
             Assert.Equal(4, d.Maps[0].Polygons.Single().Points.Count);
             d.Drag("Point 0.5", centre.Latitude + 0.001, centre.Longitude + 0.0005);
             Assert.Equal(5, d.Maps[0].Polygons.Single().Points.Count);
+            // A phone in a language that writes decimals with a comma adds the corner too.
+            var culture = d.OnUi(() => CultureInfo.CurrentCulture);
+            d.OnUi(() => CultureInfo.CurrentCulture = new CultureInfo("de-DE"));
+            d.Drag("Point 1.5", centre.Latitude + 0.0005, centre.Longitude + 0.0015);
+            d.OnUi(() => CultureInfo.CurrentCulture = culture);
+            Assert.Equal(6, d.Maps[0].Polygons.Single().Points.Count);
             d.Toggle("chkCircle");
             Assert.Equal(100, d.Maps[0].Circles.Single().Radius, 3);
 

@@ -184,6 +184,16 @@ namespace GPSTracking.Tests
             device.Tap("imgRoute");
             Assert.Contains("imgRoute Image \"route off\"", Text(phone));
             Assert.DoesNotContain(" line ", Text(phone));
+
+            // On, off and on while the server is slow to answer: one line, gone with the next tap.
+            lock (phone.Server.State.Sync)
+            {
+                device.Tap("imgRoute", 3);
+            }
+            Assert.True(device.WaitForText("imgRoute Image \"route on\""), Text(phone));
+            device.Wait(1);
+            device.Tap("imgRoute");
+            Assert.DoesNotContain(" line ", Text(phone));
         }
 
         [Fact]
