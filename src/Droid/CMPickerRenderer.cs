@@ -41,9 +41,9 @@ namespace GPSTracking.Droid
                 spinner = null;
             }
 
-            // Stops after cleanup when the element is being swapped out or removed, and builds no
-            // new spinner.
-            if (e.OldElement != null || Element == null)
+            // Stops after cleanup when the element is removed, and builds no new spinner. A
+            // swapped-in element gets its own spinner below.
+            if (Element == null)
             {
                 return;
             }
