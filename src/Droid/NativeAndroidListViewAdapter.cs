@@ -21,6 +21,8 @@ namespace GPSTracking.Droid
         private IList<CMDevice> tableItems = new List<CMDevice>();
         private readonly Activity context;
         Android.Graphics.Bitmap mDefaultImage;
+        System.Collections.Specialized.INotifyCollectionChanged mItems;
+        System.Collections.Specialized.NotifyCollectionChangedEventHandler mItemsChanged;
         
 
         public NativeAndroidListViewAdapter(Activity context, NativeListView view) : base()
@@ -32,15 +34,15 @@ namespace GPSTracking.Droid
             {
                 foreach (CMDevice obj in view.Items)
                 {
-                    // These subscriptions are never removed. Devices keep earlier adapters alive
-                    // after the renderer replaces them.
+                    // Dispose removes these subscriptions when the renderer replaces this adapter.
                     obj.PropertyChanged += Obj_PropertyChanged;
                 }
             }
             // Devices that a later poll adds get their rows too
             if (view.Items is System.Collections.Specialized.INotifyCollectionChanged lItems)
             {
-                lItems.CollectionChanged += (sender, e) =>
+                mItems = lItems;
+                lItems.CollectionChanged += mItemsChanged = (sender, e) =>
                 {
                     Items = (IEnumerable<CMDevice>)sender;
                     foreach (CMDevice obj in e.NewItems)
@@ -65,6 +67,22 @@ namespace GPSTracking.Droid
         private void Obj_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
             NotifyDataSetChanged();
+        }
+
+        /// <summary>
+        /// The renderer disposes the adapter it replaces, which then stops following the devices
+        /// and their list.
+        /// </summary>
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                if (mItems != null)
+                    mItems.CollectionChanged -= mItemsChanged;
+                foreach (CMDevice obj in tableItems ?? new List<CMDevice>())
+                    obj.PropertyChanged -= Obj_PropertyChanged;
+            }
+            base.Dispose(disposing);
         }
 
         public override CMDevice this[int position]
@@ -120,10 +138,12 @@ namespace GPSTracking.Droid
                 if (textView != null)
                 {
                     textView.Text = item.AuxTxt;
-                    // The aux line is hidden when empty but never shown again. A recycled row that
-                    // becomes non-empty stays hidden.
+                    // The aux line is hidden when empty and shown again when a recycled row gets
+                    // aux text.
                     if (string.IsNullOrEmpty(textView.Text))
                     { textView.Visibility = ViewStates.Gone; }
+                    else
+                    { textView.Visibility = ViewStates.Visible; }
                 }
                 textView = view.FindViewById<TextView>(Common.Droid.Resource.Id.GPSAccuracyText);
                 if (textView != null)

@@ -20,6 +20,8 @@ namespace GPSTracking.Droid
 
         protected override void OnElementChanged(ElementChangedEventArgs<ListView> e)
         {
+            // The previous element's adapter, released once a new one replaces it
+            var lOld = Control?.Adapter as NativeAndroidListViewAdapter;
             base.OnElementChanged(e);
             if (e.OldElement != null)
             {
@@ -31,6 +33,7 @@ namespace GPSTracking.Droid
                 // A new adapter is built whenever the element or its Items change. The adapter
                 // captures the items at construction and takes in devices added to them later.
                 Control.Adapter = new NativeAndroidListViewAdapter(Xamarin.Forms.Forms.Context as Activity, (e.NewElement as NativeListView));
+                lOld?.Dispose();
                 Control.ItemClick += OnItemClick;
             }
         }
@@ -40,7 +43,9 @@ namespace GPSTracking.Droid
             base.OnElementPropertyChanged(sender, e);
             if (e.PropertyName == NativeListView.ItemsProperty.PropertyName)
             {
+                var lOld = Control.Adapter as NativeAndroidListViewAdapter;
                 Control.Adapter = new NativeAndroidListViewAdapter(Xamarin.Forms.Forms.Context as Activity, (this.Element as NativeListView));
+                lOld?.Dispose();
             }
         }
         private void OnItemClick(object sender, Android.Widget.AdapterView.ItemClickEventArgs e)
