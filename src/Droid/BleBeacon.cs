@@ -65,7 +65,7 @@ namespace GPSTracking.Droid
                     }
                 }
             }
-            catch (Exception) { }
+            catch (Exception) { mServiceStatus = ServiceStatusEnum.NotRunning; }
         }
 
         public void StopService()
@@ -421,7 +421,8 @@ namespace GPSTracking.Droid
 
                 notificationIntent.SetFlags(Android.Content.ActivityFlags.SingleTop);
                 var PendingIntent1 = PendingIntent.GetActivity(CMApp.MainActivity, 101, notificationIntent, PendingIntentFlags.UpdateCurrent);
-                notification = new Notification.Builder(this, NotificationId)
+                // The channel id constructor exists only from API 26.
+                notification = ((int)Build.VERSION.SdkInt >= 26 ? new Notification.Builder(this, NotificationId) : new Notification.Builder(this))
                     .SetContentText("Tagging is now running")
                     .SetSmallIcon(CMApp.AppIcon)
                     .SetContentIntent(PendingIntent1)

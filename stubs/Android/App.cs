@@ -156,6 +156,10 @@ namespace Android.App
         {
             readonly Notification mNotification = new Notification();
 
+            public Builder(Context context)
+            {
+            }
+
             public Builder(Context context, string channelId)
             {
             }
