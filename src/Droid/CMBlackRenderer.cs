@@ -22,9 +22,7 @@ namespace GPSTracking.Droid
             if (this.Control != null)
             {
                 GradientDrawable gd = new GradientDrawable();
-                // Alpha is the fourth argument here, so this stroke colour is almost fully
-                // transparent.
-                Android.Graphics.Color backgroundColor = new Android.Graphics.Color(0, 0, 0, 1);//Black
+                Android.Graphics.Color backgroundColor = new Android.Graphics.Color(0, 0, 0);//Black
                 Android.Graphics.Color fillColor = new Android.Graphics.Color(0, 0, 0);//Black
                 Android.Graphics.Color textColor = new Android.Graphics.Color(255, 255, 255); //White
                 gd.SetColor(fillColor.ToArgb());

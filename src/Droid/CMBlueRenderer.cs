@@ -22,9 +22,7 @@ namespace GPSTracking.Droid
             if (this.Control != null)
             {
                 GradientDrawable gd = new GradientDrawable();
-                // The fourth argument is alpha, so the 2 px stroke is almost invisible against the
-                // blue fill.
-                Android.Graphics.Color backgroundColor = new Android.Graphics.Color(0, 0, 0, 1);//Black
+                Android.Graphics.Color backgroundColor = new Android.Graphics.Color(0, 0, 0);//Black
                 Android.Graphics.Color fillColor = new Android.Graphics.Color(43, 62, 79);//Our Blue
                 Android.Graphics.Color textColor = new Android.Graphics.Color(255, 255, 255); //White
                 gd.SetColor(fillColor.ToArgb());

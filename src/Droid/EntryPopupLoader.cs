@@ -53,6 +53,7 @@ namespace GPSTracking.Droid
                 };
                 edit.SetPadding(50, 30, 50, 30);
                 IntPtr JavaTextView = Android.Runtime.JNIEnv.FindClass(typeof(TextView));
+                Android.Runtime.JNIEnv.DeleteGlobalRef(JavaTextView);
 
                 // Non-cancelable, so back or outside taps cannot dismiss the dialog without
                 // calling OnPopupClosed.

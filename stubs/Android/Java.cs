@@ -52,6 +52,11 @@ namespace Android.Runtime
         {
             return type == null ? IntPtr.Zero : type.TypeHandle.Value;
         }
+
+        // Frees what FindClass returned; there is no Java VM here to hold it.
+        public static void DeleteGlobalRef(IntPtr jobject)
+        {
+        }
     }
 
     public static class ResourceIdManager
