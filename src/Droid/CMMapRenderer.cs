@@ -337,8 +337,9 @@ namespace GPSTracking.Droid
 
         /// <summary>
         /// When IsEditing is true, records the fence and adds drag handles. When false, drops the
-        /// handles and redraws the fences from the model, which picks up edited paths and radii.
-        /// Pins, lines and accuracy circles stay.
+        /// handles, clears every overlay on the native map, and redraws the fences from the model,
+        /// which picks up edited paths and radii. History lines, trip markers and accuracy circles
+        /// removed by the clear are not redrawn here.
         /// </summary>
         private void MMap_EditingFence(Fence Fence, bool IsEditing)
         {
@@ -502,6 +503,7 @@ namespace GPSTracking.Droid
                         mVertices = null;
                     }
 
+                    NativeMap.Clear();
                     LoadFences(mMap.Fences);
                 }
             }
