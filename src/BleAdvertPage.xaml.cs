@@ -155,6 +155,7 @@ namespace GPSTracking
                         if (bleSensor != null)
                         {
                             bleSensor.AdvertisingMode = mCache.BleMode;
+                            bleSensor.PowerLevel = mCache.PowerMode;
                             bleSensor.Start(acc.BLEUID, acc.BLEMaj, acc.BLEMin);
                         }
                     }

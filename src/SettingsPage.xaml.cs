@@ -303,6 +303,7 @@ namespace GPSTracking
                         if (nBLE != null)
                         {
                             nBLE.AdvertisingMode = mCache.BleMode;
+                            nBLE.PowerLevel = mCache.PowerMode;
                             nBLE.Start(nLogin.BLEUID, nLogin.BLEMaj, nLogin.BLEMin);
                         }
                     }

@@ -190,6 +190,20 @@ namespace GPSTracking.Tests
             Assert.Equal(7.5, App.Api.ApiTimeout);
             phone.SignIn();
             Assert.True(d.WaitForText("mode 1 power 1"), d.Screen());
+
+            // Tagging off at sign-in: a power picked before it is turned on is the one broadcast.
+            d.Wait(1);
+            d.Tap("imgSettings");
+            d.Toggle("chkBle");
+            phone.Restart();
+            phone.SignIn();
+            d.Wait(1);
+            d.Tap("imgSettings");
+            d.Tap("btnBle");
+            Assert.True(d.WaitForText("*3 7.5 seconds"), d.Screen());
+            d.Pick("cmbPower", "Medium");
+            d.Toggle("chkBle");
+            Assert.True(d.WaitForText("mode 1 power 2"), d.Screen());
         }
 
         [Fact]
