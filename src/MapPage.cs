@@ -121,6 +121,14 @@ namespace GPSTracking
 					tDevice.IconChanged -= Device_IconChanged;
 					tDevice.AppOptionsChanged -= Device_AppOptionsChanged;
 				}
+				// The "all devices" entry gave every device the update handlers, so they are
+				// removed from each one as well.
+				foreach (CMDevice VisibleDevice in cmbDevices.ItemsSource)
+				{
+					VisibleDevice.PositionChanged -= Device_PositionChanged;
+					VisibleDevice.MotionAlarmChanged -= Device_MotionAlarmChanged;
+					VisibleDevice.IconChanged -= Device_IconChanged;
+				}
 
 				// Display function icons
 				imgDevice.IsVisible = true;
@@ -261,13 +269,16 @@ namespace GPSTracking
 						imgStreet.IsVisible = false;
 						imgCamera.IsVisible = false;
 						ClearMap();
-						// Every device gets the update handlers here, but only the previously
-						// selected device had them removed above, so choosing this entry again
-						// adds a second subscription to the same handler.
+						// Every device gets the update handlers here. Each is removed first, so
+						// choosing this entry again doesn't subscribe the same handler twice;
+						// SelectDevice removes them all when a single device is chosen.
 						foreach (CMDevice VisibleDevice in cmbDevices.ItemsSource)
 						{
 							if (VisibleDevice.dbID > 0)
 							{
+								VisibleDevice.PositionChanged -= Device_PositionChanged;
+								VisibleDevice.MotionAlarmChanged -= Device_MotionAlarmChanged;
+								VisibleDevice.IconChanged -= Device_IconChanged;
 								VisibleDevice.PositionChanged += Device_PositionChanged;
 								VisibleDevice.MotionAlarmChanged += Device_MotionAlarmChanged;
 								VisibleDevice.IconChanged += Device_IconChanged;

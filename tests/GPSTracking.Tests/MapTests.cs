@@ -126,6 +126,10 @@ namespace GPSTracking.Tests
             Assert.Single(device.OnUi(() => map.Markers.Where(m => m.Title == "Car 2").ToList()));
 
             device.Press("OK");
+            // After "All", another device's updates leave the single device's map alone.
+            OnServer(phone, s => s.Device(104).MotionAlarmEnabled = true);
+            Assert.True(device.WaitFor(() => device.OnUi(() => App.Api.Devices.Single(x => x.dbID == 104).MotionAlarmEnabled), 8));
+            Assert.Contains("imgArm Image \"disarmed\"", Text(phone));
             device.Tap("imgBack");
             Assert.Contains("lvwDevices NativeListView", Text(phone));
         }
