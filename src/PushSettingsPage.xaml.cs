@@ -51,6 +51,10 @@ namespace GPSTracking {
         {
             var lAccount = App.Api.CurrentLogin;
             
+            // Until LoadPage has read the stored settings there is no cache to save into.
+            if (this.mCache == null)
+                return;
+
             this.mCache.PushSettings = NotificationGroupFlag.NONE;
             
             if (this.chkMotion.IsToggled)

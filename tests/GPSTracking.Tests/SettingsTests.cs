@@ -155,6 +155,18 @@ namespace GPSTracking.Tests
             Assert.True(d.WaitForText("chkFence Switch on"), d.Screen());
             Assert.Contains("chkMotion Switch on", d.Screen());
             Assert.Contains("chkAlarm Switch off", d.Screen());
+
+            // Save tapped before the page has read the stored settings does nothing.
+            d.Tap("imgBack");
+            d.OnUi(() =>
+            {
+                var page = new PushSettingsPage();
+                Application.Current.MainPage.Navigation.PushModalAsync(page);
+                page.FindByName<Button>("btnSave").SendClicked();
+            });
+            d.Wait(1);
+            Assert.Empty(d.Errors);
+            Assert.Contains("chkFence Switch on", d.Screen());
         }
 
         [Fact]
