@@ -107,9 +107,10 @@ namespace GPSTracking
 			try
 			{
 				Loading.IsRunning = true;
-				// Clear the waypoints before awaiting so the map does not keep the previous day's
-				// route while the request runs or if it fails.
+				// Clear the waypoints and the list before awaiting so neither keeps the previous
+				// day's route while the request runs or if it fails.
 				HistoryMap.Waypoints = null;
+				lvwHistory.ItemsSource = null;
 				if (await App.Api.History(App.Api.SelectedDevice, ForDate))
 				{
 					// The map always gets the full history and relies on IsStartStopOnly to
@@ -141,9 +142,9 @@ namespace GPSTracking
 					}
 				}
 			}
-			catch (Exception)
+			catch (Exception ex)
 			{
-
+				App.Api.ErrorHandler(ex.Message + " occurred while attempting to get history");
 			}
 			finally
 			{

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Threading.Tasks;
 using LibVLCSharp.Forms.Shared;
 using Xamarin.Forms;
 using Xunit;
@@ -20,7 +21,7 @@ namespace GPSTracking.Tests
         }
 
         [Fact]
-        public void History_DrawsAndFitsTheDay_ListsIt_FiltersStartStop_AndSaysWhenEmpty()
+        public async Task History_DrawsAndFitsTheDay_ListsIt_FiltersStartStop_AndSaysWhenEmpty()
         {
             using var phone = new Phone().SignIn();
             var d = Select(phone, 3);
@@ -41,6 +42,14 @@ namespace GPSTracking.Tests
 
             d.Date("dtpHistory", new DateTime(2026, 12, 12));
             Assert.True(d.WaitForText("No history found for selected date"), d.Screen());
+
+            // A day the server can't be asked for leaves no other day's list.
+            d.Press("OK");
+            d.Date("dtpHistory", new DateTime(2026, 12, 11));
+            Assert.True(d.WaitForText("13:25:00"), d.Screen());
+            await phone.Server.DisposeAsync();
+            d.Date("dtpHistory", new DateTime(2026, 12, 10));
+            Assert.True(d.WaitFor(() => !d.Screen().Contains("13:25:00")), d.Screen());
         }
 
         [Fact]
