@@ -13,10 +13,9 @@ namespace GPSTracking
             get => (IEnumerable<ChannelModel>)GetValue(ItemsProperty);
             set
             {
-                // Only a direct assignment to Items reaches this setter and copies it into
-                // ItemsSource. A binding calls SetValue itself and leaves ItemsSource unchanged.
+                // A binding calls SetValue itself, so ItemsSource follows Items in the property's
+                // changed callback rather than here.
                 SetValue(ItemsProperty, value);
-                ItemsSource = value;
             }
         }
 
@@ -29,7 +28,8 @@ namespace GPSTracking
             returnType: typeof(IEnumerable<ChannelModel>),
             declaringType: typeof(CameraListView),
             defaultValue: new List<ChannelModel>(),
-            defaultBindingMode: BindingMode.OneWay);
+            defaultBindingMode: BindingMode.OneWay,
+            propertyChanged: (bindable, oldValue, newValue) => ((CameraListView)bindable).ItemsSource = (IEnumerable<ChannelModel>)newValue);
 
         public void NotifyItemSelected(object item)
         {
