@@ -15,6 +15,7 @@ namespace GPSTracking
     {
         private int mDevice;
         private bool mLoaded;
+        private LibVLC mLibVLC;
 
         public CameraPage(int Device = 0)
         {
@@ -133,25 +134,40 @@ namespace GPSTracking
                         }
                     }
 
-                    // Each new stream creates a fresh LibVLC instance and MediaPlayer. The
-                    // previous player is only stopped above, and its Playing handler stays
-                    // attached.
+                    // Each new stream gets a fresh MediaPlayer on the page's one LibVLC instance.
+                    // The previous player, stopped above, is released with its Playing handler
+                    // once the view holds the new one.
                     Core.Initialize();
 
-                    _libVLC = new LibVLC();
+                    if (mLibVLC == null)
+                    {
+                        mLibVLC = new LibVLC();
+                    }
+                    _libVLC = mLibVLC;
 
                     _vlcMedia = new Media(_libVLC, Selected.FullStream, FromType.FromLocation);
 
+                    MediaPlayer PrevPlayer = vlcStream.MediaPlayer;
                     vlcStream.MediaPlayer = new MediaPlayer(_libVLC);
+
+                    if (PrevPlayer != null)
+                    {
+                        PrevPlayer.Playing -= MediaPlayer_Playing;
+                        PrevPlayer.Dispose();
+                    }
 
                     vlcStream.MediaPlayer.Playing += MediaPlayer_Playing;
 
+                    // The player holds its own reference to the media.
                     vlcStream.MediaPlayer.Play(_vlcMedia);
+                    _vlcMedia.Dispose();
                 }
             }
             catch (Exception ex)
             {
-
+                lblStatus.IsVisible = false;
+                Loading.IsRunning = false;
+                App.Api.ErrorHandler(ex.GetType().ToString() + " " + ex.Message);
             }
         }
 
@@ -230,7 +246,9 @@ namespace GPSTracking
             }
             catch (Exception ex)
             {
-
+                lblStatus.IsVisible = false;
+                Loading.IsRunning = false;
+                App.Api.ErrorHandler(ex.GetType().ToString() + " " + ex.Message);
             }
         }
 

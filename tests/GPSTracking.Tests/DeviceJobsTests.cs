@@ -116,8 +116,11 @@ namespace GPSTracking.Tests
             Assert.True(d.WaitForText("vlcStream VideoView player Playing", 20), d.Screen());
             Assert.Same(stopped, d.OnUi(() => first.FindByName<VideoView>("vlcStream").MediaPlayer));
             d.Tap("imgMenu");
+            var cab = d.OnUi(() => d.TopPage.FindByName<VideoView>("vlcStream").MediaPlayer);
             d.Select("lvwCameras", 0);
             Assert.True(d.WaitForText("vlcStream VideoView player Playing", 20), d.Screen());
+            // The player of the channel left is released.
+            Assert.Equal(IntPtr.Zero, cab.NativeReference);
         }
     }
 }
