@@ -52,6 +52,9 @@ namespace GPSTracking
         // this will check that the ContentPage has not somehow disappeared using a swipe gesture, and if so just pop the modal off the navigation stack
         void ContentPage_Disappearing(object sender, System.EventArgs e)
         {
+            // A closed page no longer shows the shared API's messages.
+            App.Api.DebugMessage -= Api_DebugMessage;
+
             // The count check means a pop is only tried when a modal is actually on the stack.
             if (ApiAccess.IsIOSSwipe && App.Current.MainPage.Navigation.ModalStack.Count > 0)
             {
