@@ -47,7 +47,9 @@ namespace GPSTracking
 
         private void FencesUpdated(object sender, EventArgs e)
         {
-            MainMap.Fences = App.Api.Fences;
+            // Only show fences if selected
+            if (mCache.Fences == true)
+                MainMap.Fences = App.Api.Fences;
         }
 
         private async void Instructions_Clicked(object sender, EventArgs e)
@@ -228,7 +230,7 @@ namespace GPSTracking
                     FilterText = FilterText.ToLower();
                     foreach (CMDevice D in App.Api.Devices)
                     {
-                        if (D.Name.ToLower().Contains(FilterText) || D.UID.ToLower().Contains(FilterText))
+                        if ((D.Name ?? "").ToLower().Contains(FilterText) || (D.UID ?? "").ToLower().Contains(FilterText))
                         {
                             Devices.Add(D);
                         }

@@ -235,7 +235,9 @@ namespace GPSTracking
 
 		private void Api_FencesUpdated(List<Fence> Fences)
 		{
-			MainMap.Fences = Fences;
+			// Only show fences if selected
+			if (mCache.Fences == true)
+				MainMap.Fences = Fences;
 		}
 		private void Api_OtherUsersUpdated(List<AppUSerLocations> Users)
 		{
