@@ -67,8 +67,9 @@ namespace GPSTracking
             try
             {
                 // SelectedIndexChanged also fires when the selection is cleared, and then
-                // SelectedItem is not a BaseModel.
-                if (cmbMapIcon.SelectedItem is BaseModel)
+                // SelectedItem is not a BaseModel. While mLoading is set the picker is only being
+                // filled from the cache, or the cache isn't loaded yet, so nothing is saved.
+                if (!mLoading && cmbMapIcon.SelectedItem is BaseModel)
                 {
                     mCache.MapIconZoom = ((BaseModel)cmbMapIcon.SelectedItem).ID;
                     await App.Api.Storage.SaveToStorage(mCache);
