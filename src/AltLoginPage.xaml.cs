@@ -194,6 +194,7 @@ namespace GPSTracking
             }
             if (mCount > 6)
             {
+                mCount = 0;
                 var lPopup = new ServerUrlPage(App.Api.ApiUrl);
                 lPopup.OK += ServerUrl_OK;
                 Application.Current.MainPage.Navigation.PushModalAsync(lPopup);
