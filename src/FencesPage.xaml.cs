@@ -591,8 +591,10 @@ namespace GPSTracking
 					if (lResult)
 					{
 						await Application.Current.MainPage.DisplayAlert("", "Fence successfully created", "OK");
-						RefreshFences();
+						// Edit mode is left while mNewFence is still set, so the new fence is taken
+						// off the map and out of edit before RefreshFences reloads the saved list.
 						IsEditing = false;
+						RefreshFences();
 					}
 					else
 					{
