@@ -155,6 +155,18 @@ namespace GPSTracking.Tests
             Assert.True(d.WaitForText("chkFence Switch on"), d.Screen());
             Assert.Contains("chkMotion Switch on", d.Screen());
             Assert.Contains("chkAlarm Switch off", d.Screen());
+
+            // Save tapped before the page has read the stored settings does nothing.
+            d.Tap("imgBack");
+            d.OnUi(() =>
+            {
+                var page = new PushSettingsPage();
+                Application.Current.MainPage.Navigation.PushModalAsync(page);
+                page.FindByName<Button>("btnSave").SendClicked();
+            });
+            d.Wait(1);
+            Assert.Empty(d.Errors);
+            Assert.Contains("chkFence Switch on", d.Screen());
         }
 
         [Fact]
@@ -190,6 +202,20 @@ namespace GPSTracking.Tests
             Assert.Equal(7.5, App.Api.ApiTimeout);
             phone.SignIn();
             Assert.True(d.WaitForText("mode 1 power 1"), d.Screen());
+
+            // Tagging off at sign-in: a power picked before it is turned on is the one broadcast.
+            d.Wait(1);
+            d.Tap("imgSettings");
+            d.Toggle("chkBle");
+            phone.Restart();
+            phone.SignIn();
+            d.Wait(1);
+            d.Tap("imgSettings");
+            d.Tap("btnBle");
+            Assert.True(d.WaitForText("*3 7.5 seconds"), d.Screen());
+            d.Pick("cmbPower", "Medium");
+            d.Toggle("chkBle");
+            Assert.True(d.WaitForText("mode 1 power 2"), d.Screen());
         }
 
         [Fact]
