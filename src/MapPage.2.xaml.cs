@@ -47,9 +47,7 @@ namespace GPSTracking
 
         private void FencesUpdated(object sender, EventArgs e)
         {
-            // Only show fences if selected
-            if (mCache.Fences == true)
-                MainMap.Fences = App.Api.Fences;
+            Api_FencesUpdated(App.Api.Fences);
         }
 
         private async void Instructions_Clicked(object sender, EventArgs e)
