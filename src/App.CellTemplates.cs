@@ -155,7 +155,7 @@ namespace GPSTracking
             });
         }
 
-        private sealed partial class ay
+        private sealed partial class ChoiceLoader
         {
             internal object LoadDataTemplate()
             {
@@ -163,7 +163,7 @@ namespace GPSTracking
             }
         }
 
-        private sealed class az
+        private sealed class TextLoader
         {
             internal object[] parentValues;
             internal App root;
@@ -174,7 +174,7 @@ namespace GPSTracking
             }
         }
 
-        private sealed class ba
+        private sealed class SwitchLoader
         {
             internal object[] parentValues;
             internal App root;
@@ -185,7 +185,7 @@ namespace GPSTracking
             }
         }
 
-        private sealed class bb
+        private sealed class HeadingLoader
         {
             internal object[] parentValues;
             internal App root;

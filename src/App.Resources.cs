@@ -151,28 +151,28 @@ namespace GPSTracking
 			entryStyle.Setters.Add(new Setter { Property = VisualElement.BackgroundColorProperty, Value = Resources["WhiteBackgroundColour"] });
 			Resources.Add("MyEntryWhiteBackgroundStyle2", entryStyle);
 
-			ay choiceLoader = new ay { root = this };
+			ChoiceLoader choiceLoader = new ChoiceLoader { root = this };
 			DataTemplate choiceTemplate = new DataTemplate(choiceLoader.LoadDataTemplate);
 			choiceLoader.parentValues = new object[] { choiceTemplate, this };
 			Resources.Add("choiceTemplate", choiceTemplate);
 
-			az textLoader = new az { root = this };
+			TextLoader textLoader = new TextLoader { root = this };
 			DataTemplate textTemplate = new DataTemplate(textLoader.LoadDataTemplate);
 			textLoader.parentValues = new object[] { textTemplate, this };
 			Resources.Add("textTemplate", textTemplate);
 
-			ba switchLoader = new ba { root = this };
+			SwitchLoader switchLoader = new SwitchLoader { root = this };
 			DataTemplate switchTemplate = new DataTemplate(switchLoader.LoadDataTemplate);
 			switchLoader.parentValues = new object[] { switchTemplate, this };
 			Resources.Add("switchTemplate", switchTemplate);
 
-			bb headingLoader = new bb { root = this };
+			HeadingLoader headingLoader = new HeadingLoader { root = this };
 			DataTemplate headingTemplate = new DataTemplate(headingLoader.LoadDataTemplate);
 			headingLoader.parentValues = new object[] { headingTemplate, this };
 			Resources.Add("headingTemplate", headingTemplate);
 		}
 
-		private sealed partial class ay
+		private sealed partial class ChoiceLoader
 		{
 			internal object[] parentValues;
 			internal App root;

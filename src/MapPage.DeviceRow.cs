@@ -4,7 +4,7 @@ namespace GPSTracking {
     using System.Runtime.CompilerServices;
 
     public partial class MapPage : ContentPage {
-        private sealed partial class et {
+        private sealed partial class DeviceRowLoader {
 
             /// <summary>
             /// Builds one list row per tracked unit and returns it as a ViewCell, so it can serve

@@ -1,11 +1,9 @@
-#pragma warning disable 1591
-
 using System;
 using Xamarin.Forms;
 
 namespace GPSTracking
 {
-	public partial class MapPage : global::Xamarin.Forms.ContentPage
+	public partial class MapPage : ContentPage
 	{
 		private async void LSettings_LoggedOut(object sender, System.EventArgs e)
 		{
