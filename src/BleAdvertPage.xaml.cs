@@ -252,11 +252,11 @@ namespace GPSTracking
             // The type check also skips a null selection.
             if (!mLoading && cmbTimeout.SelectedItem is FloatModel)
             {
-                FloatModel oper = ((FloatModel)(cmbTimeout.SelectedItem));
+                FloatModel timeout = (FloatModel)cmbTimeout.SelectedItem;
 
-                App.Api.ApiTimeout = oper.ID;
+                App.Api.ApiTimeout = timeout.ID;
 
-                mCache.Timeout = oper.ID;
+                mCache.Timeout = timeout.ID;
 
                 await App.Api.Storage.SaveToStorage(mCache);
             }

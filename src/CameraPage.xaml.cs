@@ -26,7 +26,7 @@ namespace GPSTracking
 
         public async void LoadPage()
         {
-            TapGestureRecognizer BackTap;
+            TapGestureRecognizer Tap;
 
             try
             {
@@ -34,13 +34,13 @@ namespace GPSTracking
 
                 mLoaded = true;
 
-                BackTap = new TapGestureRecognizer();
-                BackTap.Tapped += Back_Tapped;
-                imgBack.GestureRecognizers.Add(BackTap);
+                Tap = new TapGestureRecognizer();
+                Tap.Tapped += Back_Tapped;
+                imgBack.GestureRecognizers.Add(Tap);
 
-                BackTap = new TapGestureRecognizer();
-                BackTap.Tapped += Menu_Tapped;
-                imgMenu.GestureRecognizers.Add(BackTap);
+                Tap = new TapGestureRecognizer();
+                Tap.Tapped += Menu_Tapped;
+                imgMenu.GestureRecognizers.Add(Tap);
 
                 // Removed again when the page disappears, so a closed page starts no player.
                 App.Api.StreamAvailable += Api_StreamAvailable;
@@ -76,11 +76,10 @@ namespace GPSTracking
 
         private async void Api_StreamAvailable(int Channel, bool StreamFinished = false)
         {
-            LibVLC _libVLC;
             Media _vlcMedia;
 
             ChannelModel Selected = null;
-            ChannelModel PrePaused = null;
+            ChannelModel Current = null;
 
             try
             {
@@ -96,13 +95,13 @@ namespace GPSTracking
                     {
                         if (lvwCameras.SelectedItem is ChannelModel)
                         {
-                            PrePaused = lvwCameras.SelectedItem as ChannelModel;
+                            Current = lvwCameras.SelectedItem as ChannelModel;
                         }
 
                         // A finished-stream event tears down playback only when it names the
                         // camera currently selected. Events for other channels leave the video
                         // alone.
-                        if (PrePaused != null && PrePaused.CamID == Channel)
+                        if (Current != null && Current.CamID == Channel)
                         {
                             if (vlcStream.MediaPlayer != null && vlcStream.MediaPlayer.State != VLCState.Stopped)
                             {
@@ -143,12 +142,11 @@ namespace GPSTracking
                     {
                         mLibVLC = new LibVLC();
                     }
-                    _libVLC = mLibVLC;
 
-                    _vlcMedia = new Media(_libVLC, Selected.FullStream, FromType.FromLocation);
+                    _vlcMedia = new Media(mLibVLC, Selected.FullStream, FromType.FromLocation);
 
                     MediaPlayer PrevPlayer = vlcStream.MediaPlayer;
-                    vlcStream.MediaPlayer = new MediaPlayer(_libVLC);
+                    vlcStream.MediaPlayer = new MediaPlayer(mLibVLC);
 
                     if (PrevPlayer != null)
                     {

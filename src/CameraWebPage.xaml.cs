@@ -22,7 +22,7 @@ namespace GPSTracking
             var backTap = new TapGestureRecognizer();
 
             // add the debug message to allow for error messages to be sent to screen
-            App.Api.DebugMessage += Api_DebugMessage; ;
+            App.Api.DebugMessage += Api_DebugMessage;
 
             // event to back button tap
             backTap.Tapped += Back_Tapped;

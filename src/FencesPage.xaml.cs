@@ -33,7 +33,6 @@ namespace GPSTracking
 		void LoadPage(List<Fence> Fences, Coordinates Center)
 		{
 			TapGestureRecognizer lTap = new TapGestureRecognizer();
-			Location lLocation = new Location();
 
 			try
 			{
@@ -95,10 +94,6 @@ namespace GPSTracking
 				if (Fences.Count > 0)
 				{
 					lvwFences.SelectedItem = Fences[0];
-					if (Fences[0].Path.Count > 0)
-					{
-						lLocation = Fences[0].Path[0];
-					}
 				}
 			}
 			catch (Exception)
@@ -156,8 +151,6 @@ namespace GPSTracking
 
 		void NewFence_Tapped(object sender, EventArgs e)
 		{
-			Location lPosition = new Location();
-
 			try
 			{
 				if (mNewFence == null)
@@ -226,7 +219,6 @@ namespace GPSTracking
 		{
 			if (lvwFences.SelectedItem is Fence)
 			{
-				Fence lFence = (Fence)lvwFences.SelectedItem;
 				if (cmbDevices.SelectedItem is CMDevice)
 				{
 					CMDevice lDevice = (CMDevice)cmbDevices.SelectedItem;
@@ -336,7 +328,6 @@ namespace GPSTracking
 		void SelectFence()
 		{
 			Fence lFence;
-			Location lPosition = new Location();
 
 			try
 			{
@@ -364,11 +355,6 @@ namespace GPSTracking
 					foreach (Location lLoc in lFence.Path)
 					{
 						mEditFence.Path.Add(new Location() { Latitude = lLoc.Latitude, Longitude = lLoc.Longitude });
-					}
-
-					if (mEditFence.Path.Count > 0)
-					{
-						lPosition = mEditFence.Path[0];
 					}
 
 					// The map zooms to the fence's effective centre and radius rather than its
@@ -433,7 +419,6 @@ namespace GPSTracking
 
 		void Edit_Clicked(object sender, EventArgs e)
 		{
-			Button lButton = (Button)sender;
 			IsEditing = !IsEditing;
 
 			// This runs after the toggle, so a Cancel drops any unsaved new fence; the toggle has
@@ -555,7 +540,7 @@ namespace GPSTracking
 					{
 						// Form values and the working path are applied to a copy, so the listed
 						// fence stays unchanged if the update fails.
-						Fence lSelected = (Fence)Fence.Copy((Fence)lvwFences.SelectedItem);
+						Fence lSelected = Fence.Copy((Fence)lvwFences.SelectedItem);
 						lSelected.Name = txtName.Text;
 						lSelected.Description = txtDescription.Text;
 						lSelected.AlertOnEntry = chkEnter.IsToggled;

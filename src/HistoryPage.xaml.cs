@@ -17,7 +17,6 @@ namespace GPSTracking
 		{
 			InitializeComponent();
 			Xamarin.Forms.PlatformConfiguration.iOSSpecific.Page.SetUseSafeArea(On<Xamarin.Forms.PlatformConfiguration.iOS>(), true);
-			Xamarin.Forms.PlatformConfiguration.iOSSpecific.Page.SetUseSafeArea(On<Xamarin.Forms.PlatformConfiguration.iOS>(), true);
 			LoadPage();
 		}
 
@@ -130,7 +129,6 @@ namespace GPSTracking
 					//Recenter the map
 					if (HistoryMap.Waypoints.Length > 0)
 					{
-						var centre = new Position(HistoryMap.Waypoints[0].Lat, HistoryMap.Waypoints[0].Lon);
 						HistoryMap.MoveToRegion(
 							MapSpan.FromCenterAndRadius(HistoryMap.Center, Distance.FromKilometers(HistoryMap.Radius)));
 					}

@@ -209,9 +209,9 @@ namespace GPSTracking
 					// Show device info pop up
 					if (!String.IsNullOrEmpty(Device.DeviceInfo) && !App.Instance.HideDeviceInfo)
 					{
-						MessagePopup TrafficMessagePopup = new MessagePopup("Device Info", Device.DeviceInfo);
-						TrafficMessagePopup.MessageClosed += Popup_MessageClosed;
-						TrafficMessagePopup.Show();
+						MessagePopup DeviceInfoPopup = new MessagePopup("Device Info", Device.DeviceInfo);
+						DeviceInfoPopup.MessageClosed += Popup_MessageClosed;
+						DeviceInfoPopup.Show();
 					}
 
 					// Display map fences

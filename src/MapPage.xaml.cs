@@ -73,7 +73,7 @@ namespace GPSTracking
 				// Main info is in data
 				BindingContext = App.Api.SelectedDevice;
 
-				lvwDevices.Items = App.Api.Devices;;
+				lvwDevices.Items = App.Api.Devices;
 				lvwDevices.ItemSelected += lvwDevices_ItemSelected;
 
 				cmbDevices.ItemsSource = App.Api.AllDevices;

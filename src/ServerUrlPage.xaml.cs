@@ -57,11 +57,11 @@ namespace GPSTracking
 
         private void Ble_Clicked(object sender, EventArgs e)
         {
-            BleAdvertPage xxx = new BleAdvertPage();
-            Application.Current.MainPage.Navigation.PushModalAsync(xxx);
+            BleAdvertPage lPage = new BleAdvertPage();
+            Application.Current.MainPage.Navigation.PushModalAsync(lPage);
         }
 
-        private void CMBlue_Clicked(object sender, EventArgs e)
+        private void OK_Clicked(object sender, EventArgs e)
         {
             // OK is raised before the pop, so handlers can still read ServerUrl from this page.
             if (OK != null) OK(this, new EventArgs());

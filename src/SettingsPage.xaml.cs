@@ -76,7 +76,7 @@ namespace GPSTracking
 
                     // Stored as a whole percent and applied as a factor. For example, 150 becomes
                     // 1.5 and 50 becomes 0.5.
-                    App.Instance.MapIconZoom = (double)(mCache.MapIconZoom * 0.01);
+                    App.Instance.MapIconZoom = mCache.MapIconZoom * 0.01;
                 }
             }
             catch (Exception Ex)
