@@ -226,8 +226,8 @@ namespace GPSTracking
             {
                 IFolder rootFolder = FileSystem.Current.LocalStorage;
                 IFolder folder = await rootFolder.CreateFolderAsync("Settings", CreationCollisionOption.OpenIfExists);
-                IFile wordsFile = await folder.CreateFileAsync(name, CreationCollisionOption.ReplaceExisting);
-                await wordsFile.WriteAllTextAsync(value);
+                IFile file = await folder.CreateFileAsync(name, CreationCollisionOption.ReplaceExisting);
+                await file.WriteAllTextAsync(value);
             }
             catch (Exception ex)
             {
@@ -240,14 +240,13 @@ namespace GPSTracking
         {
             IFolder rootFolder = FileSystem.Current.LocalStorage;
             IFolder folder = await rootFolder.CreateFolderAsync("Settings", CreationCollisionOption.OpenIfExists);
-            IFile wordsFile = await folder.GetFileAsync(name);
+            IFile file = await folder.GetFileAsync(name);
 
             // The null check covers a file provider that returns null rather than throwing.
-            if (wordsFile == null)
+            if (file == null)
                 return null;
 
-            string value = await wordsFile.ReadAllTextAsync();
-            return value;
+            return await file.ReadAllTextAsync();
         }
 
         public static ApiAccess Api

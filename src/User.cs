@@ -335,8 +335,7 @@ namespace GPSTracking
 
                 // A null result from deserializing is returned as is, and Instance would then
                 // throw when it reads ShouldBeLoggedOut.
-                User User = Newtonsoft.Json.JsonConvert.DeserializeObject<User>(userInfoJson);
-                return User;
+                return Newtonsoft.Json.JsonConvert.DeserializeObject<User>(userInfoJson);
             }
             catch (Exception) { }
             return new User();
