@@ -42,7 +42,7 @@ namespace GPSTracking
         public CMMap()
         {
             // Removing pins takes their accuracy circles off the map too.
-            Pins.CollectionChanged += (sender, e) =>
+            ((INotifyCollectionChanged)Pins).CollectionChanged += (sender, e) =>
             {
                 if (e.Action == NotifyCollectionChangedAction.Remove || e.Action == NotifyCollectionChangedAction.Reset)
                 {

@@ -260,9 +260,9 @@ namespace Xamarin.Forms.Platform.Android
         // A new main page replaces everything on screen.
         public void SetMainPage(Page old)
         {
-            ((IPageController)(mModals.Count > 0 ? mModals[mModals.Count - 1] : old))?.SendDisappearing();
+            (mModals.Count > 0 ? mModals[mModals.Count - 1] : old)?.SendDisappearing();
             mModals.Clear();
-            ((IPageController)mApplication.MainPage)?.SendAppearing();
+            mApplication.MainPage?.SendAppearing();
         }
 
         public bool SendBackButtonPressed()
@@ -282,9 +282,9 @@ namespace Xamarin.Forms.Platform.Android
 
         public Task PushModalAsync(Page page, bool animated)
         {
-            ((IPageController)Top)?.SendDisappearing();
+            Top?.SendDisappearing();
             mModals.Add(page);
-            ((IPageController)page).SendAppearing();
+            page.SendAppearing();
             return Task.CompletedTask;
         }
 
@@ -298,26 +298,26 @@ namespace Xamarin.Forms.Platform.Android
             if (mModals.Count == 0)
                 throw new InvalidOperationException("No modal page is open to close");
             var page = mModals[mModals.Count - 1];
-            ((IPageController)page).SendDisappearing();
+            page.SendDisappearing();
             mModals.RemoveAt(mModals.Count - 1);
-            ((IPageController)Top)?.SendAppearing();
+            Top?.SendAppearing();
             return Task.FromResult(page);
         }
 
         // Pages open only as modals here; the app uses no other navigation.
-        static InvalidOperationException Global()
+        static InvalidOperationException NotModal()
         {
             return new InvalidOperationException("Only modal pages are kept on this phone");
         }
 
-        public void InsertPageBefore(Page page, Page before) => throw Global();
-        public Task<Page> PopAsync() => throw Global();
-        public Task<Page> PopAsync(bool animated) => throw Global();
-        public Task PopToRootAsync() => throw Global();
-        public Task PopToRootAsync(bool animated) => throw Global();
-        public Task PushAsync(Page page) => throw Global();
-        public Task PushAsync(Page page, bool animated) => throw Global();
-        public void RemovePage(Page page) => throw Global();
+        public void InsertPageBefore(Page page, Page before) => throw NotModal();
+        public Task<Page> PopAsync() => throw NotModal();
+        public Task<Page> PopAsync(bool animated) => throw NotModal();
+        public Task PopToRootAsync() => throw NotModal();
+        public Task PopToRootAsync(bool animated) => throw NotModal();
+        public Task PushAsync(Page page) => throw NotModal();
+        public Task PushAsync(Page page, bool animated) => throw NotModal();
+        public void RemovePage(Page page) => throw NotModal();
     }
 
     public interface IVisualElementRenderer
@@ -371,7 +371,7 @@ namespace Xamarin.Forms.Platform.Android
         static void Collect(Element element, List<Element> into)
         {
             into.Add(element);
-            foreach (var child in ((IElementController)element).LogicalChildren)
+            foreach (var child in element.LogicalChildren)
                 Collect(child, into);
         }
     }

@@ -70,7 +70,7 @@ namespace Xamarin.Forms.Maps.Android
             return mMarkers.TryGetValue(pin, out var marker) ? marker : null;
         }
 
-        void AddPins(IList pins)
+        void AddPins(IEnumerable pins)
         {
             if (NativeMap == null)
                 return;
@@ -101,7 +101,7 @@ namespace Xamarin.Forms.Maps.Android
                 RemovePins(e.OldItems);
             if (e.Action == NotifyCollectionChangedAction.Reset)
                 RemovePins(mMarkers.Keys.Where(p => !Element.Pins.Contains(p)).ToList());
-            AddPins(e.NewItems ?? Element.Pins);
+            AddPins((IEnumerable)e.NewItems ?? Element.Pins);
         }
 
         void OnPinPropertyChanged(object sender, PropertyChangedEventArgs e)

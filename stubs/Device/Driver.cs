@@ -114,7 +114,7 @@ namespace DeviceStandIn
             if (element is VisualElement visual && !visual.IsVisible)
                 yield break;
             yield return element;
-            foreach (var child in ((IElementController)element).LogicalChildren)
+            foreach (var child in element.LogicalChildren)
                 foreach (var e in Visible(child))
                     yield return e;
         }
@@ -403,7 +403,7 @@ namespace DeviceStandIn
             return WaitFor(() => DeviceStandIn.Screen.Render(TopPage, int.MaxValue).Contains(text), seconds);
         }
 
-        // One command line of the text screen (DESIGN.md's list, but for show and quit).
+        // One command line of the text screen (README.md's list, but for show and quit).
         public void Run(string line)
         {
             var words = line.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);

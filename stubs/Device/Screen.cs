@@ -27,7 +27,7 @@ namespace DeviceStandIn
             {
                 text.AppendLine($"[{page.GetType().Name}]{(page == Application.Current.MainPage ? "" : " (modal)")}");
                 var names = Names(page);
-                foreach (var child in ((IElementController)page).LogicalChildren)
+                foreach (var child in page.LogicalChildren)
                     Element(child, names, text);
             }
             foreach (var dialog in Phone.Dialogs)
@@ -79,7 +79,7 @@ namespace DeviceStandIn
                 Map(map, text);
             if (element is Picker picker)
                 Items(picker, text);
-            foreach (var child in ((IElementController)element).LogicalChildren)
+            foreach (var child in element.LogicalChildren)
                 Element(child, names, text);
         }
 
@@ -188,7 +188,7 @@ namespace DeviceStandIn
             string shows = Shows(element, out bool isLayout);
             if (!isLayout)
                 parts.Add(element.GetType().Name + shows);
-            foreach (var child in ((IElementController)element).LogicalChildren)
+            foreach (var child in element.LogicalChildren)
                 Flatten(child, parts);
         }
 

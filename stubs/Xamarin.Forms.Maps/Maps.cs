@@ -3,6 +3,7 @@
 // position / distance / span maths. The platform renderer (stubs/Android) listens for the regions
 // the app asks for and sets the region it then shows.
 using System;
+using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Runtime.CompilerServices;
 using Xamarin.Forms;
@@ -112,7 +113,7 @@ namespace Xamarin.Forms.Maps
         public bool IsShowingUser { get => (bool)GetValue(IsShowingUserProperty); set => SetValue(IsShowingUserProperty, value); }
         public bool HasZoomEnabled { get => (bool)GetValue(HasZoomEnabledProperty); set => SetValue(HasZoomEnabledProperty, value); }
 
-        public ObservableCollection<Pin> Pins { get; }
+        public IList<Pin> Pins { get; }
 
         /// <summary>Null until the platform map shows a region.</summary>
         public MapSpan VisibleRegion { get; internal set; }

@@ -91,7 +91,7 @@ namespace GPSTracking.Tests
         {
             using var phone = new Phone().SignIn();
             var d = Select(phone, 3);
-            var server = phone.Server.State;
+            var state = phone.Server.State;
             d.Tap("imgCamera");
             Assert.True(d.WaitForText("1: Image picture 16x16 | Label \"Cab\""), d.Screen());
             var first = d.TopPage;
@@ -106,10 +106,10 @@ namespace GPSTracking.Tests
             d.Tap("imgBack");
             var stopped = d.OnUi(() => first.FindByName<VideoView>("vlcStream").MediaPlayer);
             d.Wait(1.5);
-            lock (server.Sync) server.Cameras[101].Channels[1].Status = 1;
+            lock (state.Sync) state.Cameras[101].Channels[1].Status = 1;
             d.Wait(2.5);
             Assert.Equal(0, d.OnUi(() => App.Api.SelectedDevice.Camera.Channels[1].Status));
-            lock (server.Sync) server.Cameras[101].Channels[1].Status = 0;
+            lock (state.Sync) state.Cameras[101].Channels[1].Status = 0;
 
             d.Tap("imgCamera");
             d.Select("lvwCameras", 1);
