@@ -39,6 +39,6 @@ namespace GPSTracking
 
     public interface IDeviceDisplay
     {
-        int GetDisplayDpi();
+        int GetDisplayHeightInches();
     }
 }

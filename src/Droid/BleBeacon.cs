@@ -55,7 +55,7 @@ namespace GPSTracking.Droid
                     var intent = new Android.Content.Intent(CMApp.MainActivity, typeof(BleBeaconService));
                     // API 26+ requires StartForegroundService for a service that will call
                     // StartForeground.
-                    if ((int)Build.VERSION.SdkInt >= 26)
+                    if (Build.VERSION.SdkInt >= BuildVersionCodes.O)
                     {
                         CMApp.MainActivity.StartForegroundService(intent);
                     }
@@ -408,24 +408,24 @@ namespace GPSTracking.Droid
                 // Tapping the notification opens the main activity with SingleTop, so an existing
                 // instance is reused.
                 Android.Content.Intent notificationIntent = new Android.Content.Intent(CMApp.MainActivity, Java.Lang.Class.FromType(CMApp.MainActivity.GetType()));
-                string NotificationId = "";
+                string channelId = "";
                 // API 26+ needs a notification channel. Creating an existing channel again is
                 // harmless.
-                if ((int)Build.VERSION.SdkInt >= 26)
+                if (Build.VERSION.SdkInt >= BuildVersionCodes.O)
                 {
                     NotificationChannel chan1 = new NotificationChannel("GPSTracking", "GPS Tracking Service", NotificationImportance.High);
                     NotificationManager manager = Android.App.Application.Context.GetSystemService(Android.Content.Context.NotificationService) as NotificationManager;
                     manager.CreateNotificationChannel(chan1);
-                    NotificationId = chan1.Id;
+                    channelId = chan1.Id;
                 }
 
                 notificationIntent.SetFlags(Android.Content.ActivityFlags.SingleTop);
-                var PendingIntent1 = PendingIntent.GetActivity(CMApp.MainActivity, 101, notificationIntent, PendingIntentFlags.UpdateCurrent);
+                var pendingIntent = PendingIntent.GetActivity(CMApp.MainActivity, 101, notificationIntent, PendingIntentFlags.UpdateCurrent);
                 // The channel id constructor exists only from API 26.
-                notification = ((int)Build.VERSION.SdkInt >= 26 ? new Notification.Builder(this, NotificationId) : new Notification.Builder(this))
+                notification = (Build.VERSION.SdkInt >= BuildVersionCodes.O ? new Notification.Builder(this, channelId) : new Notification.Builder(this))
                     .SetContentText("Tagging is now running")
                     .SetSmallIcon(CMApp.AppIcon)
-                    .SetContentIntent(PendingIntent1)
+                    .SetContentIntent(pendingIntent)
                     .SetOngoing(true)
                     .Build();
                 // Must run soon after StartForegroundService or Android stops the app. 42 is the

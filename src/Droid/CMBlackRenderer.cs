@@ -22,14 +22,14 @@ namespace GPSTracking.Droid
             if (this.Control != null)
             {
                 GradientDrawable gd = new GradientDrawable();
-                Android.Graphics.Color backgroundColor = new Android.Graphics.Color(0, 0, 0);//Black
+                Android.Graphics.Color borderColor = new Android.Graphics.Color(0, 0, 0);//Black
                 Android.Graphics.Color fillColor = new Android.Graphics.Color(0, 0, 0);//Black
                 Android.Graphics.Color textColor = new Android.Graphics.Color(255, 255, 255); //White
                 gd.SetColor(fillColor.ToArgb());
                 // A radius of 70 px makes the corners of usual button heights round into
                 // pill-shaped ends.
                 gd.SetCornerRadius(70);
-                gd.SetStroke(2, backgroundColor);
+                gd.SetStroke(2, borderColor);
                 this.Control.SetTextColor(textColor);
                 // SetBackgroundDrawable is the deprecated form of SetBackground but does the same
                 // job.

@@ -22,12 +22,12 @@ namespace GPSTracking.Droid
             if (this.Control != null)
             {
                 GradientDrawable gd = new GradientDrawable();
-                Android.Graphics.Color backgroundColor = new Android.Graphics.Color(0, 0, 0);//Black
+                Android.Graphics.Color borderColor = new Android.Graphics.Color(0, 0, 0);//Black
                 Android.Graphics.Color fillColor = new Android.Graphics.Color(43, 62, 79);//Our Blue
                 Android.Graphics.Color textColor = new Android.Graphics.Color(255, 255, 255); //White
                 gd.SetColor(fillColor.ToArgb());
                 gd.SetCornerRadius(70);
-                gd.SetStroke(2, backgroundColor);
+                gd.SetStroke(2, borderColor);
                 this.Control.SetTextColor(textColor);
                 // Replacing the background removes the default Android button look and its ripple.
                 this.Control.SetBackground(gd);

@@ -25,11 +25,11 @@ namespace GPSTracking.Droid
                 // No colour is set, so the inside of the box stays transparent and only the black
                 // stroke and corners show.
                 GradientDrawable gd = new GradientDrawable();
-                Android.Graphics.Color backgroundColor = new Android.Graphics.Color(0, 0, 0);
+                Android.Graphics.Color borderColor = new Android.Graphics.Color(0, 0, 0);
                 gd.SetCornerRadius(30);
-                gd.SetStroke(2, backgroundColor);
+                gd.SetStroke(2, borderColor);
                 // The text uses the same opaque black as the border.
-                this.Control.SetTextColor(backgroundColor);
+                this.Control.SetTextColor(borderColor);
                 this.Control.SetBackgroundDrawable(gd);
             }
         }

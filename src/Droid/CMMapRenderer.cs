@@ -1131,7 +1131,7 @@ namespace GPSTracking.Droid
                 // This is an integer width/height ratio. 300x100 gives 3, 150x100 gives 1, and
                 // 50x100 gives 0, which is raised to 1. Icons are therefore widened only in whole
                 // multiples of their height.
-                int multiplier = Convert.ToInt32(smallMarker.Width / smallMarker.Height);
+                int multiplier = smallMarker.Width / smallMarker.Height;
                 if (multiplier == 0)
                     multiplier = 1;
 
@@ -1167,7 +1167,7 @@ namespace GPSTracking.Droid
                     updMarker.Snippet = Marker.Address;
                     updMarker.ShowInfoWindow();
                 }
-                DrawAccuracy(Marker as CMMarker);
+                DrawAccuracy(Marker);
             }
             catch(Exception) {}
         }
@@ -1182,7 +1182,7 @@ namespace GPSTracking.Droid
                 Bitmap smallMarker;
 
                 smallMarker = BitmapFactory.DecodeByteArray(Marker.Image, 0, Marker.Image.Length);
-                int multiplier = Convert.ToInt32(smallMarker.Width / smallMarker.Height);
+                int multiplier = smallMarker.Width / smallMarker.Height;
                 if (multiplier == 0)
                     multiplier = 1;
 
@@ -1214,7 +1214,7 @@ namespace GPSTracking.Droid
                 {
                     CircleOptions myRadiusOptions = new CircleOptions();
                     myRadiusOptions.InvokeCenter(new LatLng(Marker.Position.Latitude, Marker.Position.Longitude));
-                    myRadiusOptions.InvokeRadius((double)Marker.Radius);
+                    myRadiusOptions.InvokeRadius(Marker.Radius);
                     int color = Android.Graphics.Color.ParseColor(Marker.AccuracyColor).ToArgb();
                     myRadiusOptions.InvokeFillColor(color);
                     myRadiusOptions.InvokeStrokeColor(color);
@@ -1242,7 +1242,7 @@ namespace GPSTracking.Droid
                 {
                     CircleOptions myRadiusOptions = new CircleOptions();
                     myRadiusOptions.InvokeCenter(new LatLng(Waypoint.Lat, Waypoint.Lon));
-                    myRadiusOptions.InvokeRadius((double)Waypoint.Accuracy);
+                    myRadiusOptions.InvokeRadius(Waypoint.Accuracy);
                     Circle c;
 
                     int color = Android.Graphics.Color.ParseColor(Waypoint.AccuracyColor).ToArgb();

@@ -32,10 +32,10 @@ namespace GPSTracking.Droid
             tableItems = view.Items?.ToList();
             if (view.Items != null)
             {
-                foreach (CMDevice obj in view.Items)
+                foreach (CMDevice device in view.Items)
                 {
                     // Dispose removes these subscriptions when the renderer replaces this adapter.
-                    obj.PropertyChanged += Obj_PropertyChanged;
+                    device.PropertyChanged += Device_PropertyChanged;
                 }
             }
             // Devices that a later poll adds get their rows too
@@ -45,9 +45,9 @@ namespace GPSTracking.Droid
                 lItems.CollectionChanged += mItemsChanged = (sender, e) =>
                 {
                     Items = (IEnumerable<CMDevice>)sender;
-                    foreach (CMDevice obj in e.NewItems)
+                    foreach (CMDevice device in e.NewItems)
                     {
-                        obj.PropertyChanged += Obj_PropertyChanged;
+                        device.PropertyChanged += Device_PropertyChanged;
                     }
                     NotifyDataSetChanged();
                 };
@@ -64,7 +64,7 @@ namespace GPSTracking.Droid
         /// </summary>
         public IEnumerable<CMDevice> Items { set { tableItems = value.ToList(); } }
 
-        private void Obj_PropertyChanged(object sender, PropertyChangedEventArgs e)
+        private void Device_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
             NotifyDataSetChanged();
         }
@@ -79,8 +79,8 @@ namespace GPSTracking.Droid
             {
                 if (mItems != null)
                     mItems.CollectionChanged -= mItemsChanged;
-                foreach (CMDevice obj in tableItems ?? new List<CMDevice>())
-                    obj.PropertyChanged -= Obj_PropertyChanged;
+                foreach (CMDevice device in tableItems ?? new List<CMDevice>())
+                    device.PropertyChanged -= Device_PropertyChanged;
             }
             base.Dispose(disposing);
         }
@@ -236,12 +236,12 @@ namespace GPSTracking.Droid
                 var assembly = System.Reflection.Assembly.GetExecutingAssembly();
                 var resourceStream = assembly.GetManifestResourceStream($"{ApiAccess.ResourceSource}noimg.png");
                 byte[] byteArray = null;
-                using (var memoryStream = resourceStream)
+                using (resourceStream)
                 {
-                    byteArray = new byte[memoryStream.Length];
-                    memoryStream.Position = 0;
+                    byteArray = new byte[resourceStream.Length];
+                    resourceStream.Position = 0;
                     // A single Read call is assumed to fill the whole buffer.
-                    memoryStream.Read(byteArray, 0, (int)memoryStream.Length);
+                    resourceStream.Read(byteArray, 0, (int)resourceStream.Length);
                 }
 
                 return byteArray;
