@@ -211,6 +211,7 @@ namespace GPSTracking.Tests
             phone.SignIn();
             d.Wait(1);
             d.Tap("imgSettings");
+            Assert.True(d.WaitForText("btnBle CMBlue"), d.Screen());
             d.Tap("btnBle");
             Assert.True(d.WaitForText("*3 7.5 seconds"), d.Screen());
             d.Pick("cmbPower", "Medium");
