@@ -434,6 +434,8 @@ namespace Xamarin.Forms.Platform.Android
         {
             if (disposing && Element != null)
                 Element.PropertyChanged -= ElementPropertyChanged;
+            if (disposing)
+                Control?.Dispose();
             base.Dispose(disposing);
         }
     }

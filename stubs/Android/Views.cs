@@ -319,6 +319,7 @@ namespace Android.Widget
     {
         ISpinnerAdapter mAdapter;
         int mReported = -1;
+        bool mDisposed;
 
         public Spinner(Context context) : base(context)
         {
@@ -348,12 +349,19 @@ namespace Android.Widget
             SelectedItemPosition = mAdapter != null && position >= 0 && position < mAdapter.Count ? position : SelectedItemPosition;
             Phone.Ui.Post(() =>
             {
-                if (SelectedItemPosition >= 0 && SelectedItemPosition != mReported)
+                if (!mDisposed && SelectedItemPosition >= 0 && SelectedItemPosition != mReported)
                 {
                     mReported = SelectedItemPosition;
                     ItemSelected?.Invoke(this, new ItemSelectedEventArgs(SelectedItemPosition));
                 }
             });
+        }
+
+        // Like a spinner leaving its window, a disposed one drops the selection it has not yet reported.
+        protected override void Dispose(bool disposing)
+        {
+            mDisposed = true;
+            base.Dispose(disposing);
         }
     }
 

@@ -112,6 +112,7 @@ namespace GPSTracking.Tests
             lock (state.Sync) state.Cameras[101].Channels[1].Status = 0;
 
             d.Tap("imgCamera");
+            Assert.True(d.WaitForText("1: Image picture 16x16 | Label \"Cab\""), d.Screen());
             d.Select("lvwCameras", 1);
             Assert.True(d.WaitForText("vlcStream VideoView player Playing", 20), d.Screen());
             Assert.Same(stopped, d.OnUi(() => first.FindByName<VideoView>("vlcStream").MediaPlayer));
