@@ -197,6 +197,7 @@ namespace GPSTracking.Tests
             Assert.False(d.Notifications.ContainsKey(42));
             d.Toggle("chkBle");
             Assert.True(d.WaitForText("mode 1 power 1"), d.Screen());
+            d.Wait(1);
 
             phone.Restart();
             Assert.Equal(7.5, App.Api.ApiTimeout);
@@ -206,7 +207,10 @@ namespace GPSTracking.Tests
             // Tagging off at sign-in: a power picked before it is turned on is the one broadcast.
             d.Wait(1);
             d.Tap("imgSettings");
+            Assert.True(d.WaitForText("chkBle Switch on"), d.Screen());
             d.Toggle("chkBle");
+            Assert.True(d.WaitForText("ble advertising: off"), d.Screen());
+            d.Wait(1);
             phone.Restart();
             phone.SignIn();
             d.Wait(1);
